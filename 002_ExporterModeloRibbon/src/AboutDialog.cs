@@ -138,7 +138,7 @@ namespace ExporterModeloRibbon
                     // Execute the updater silently
                     System.Diagnostics.Process procPlgDownloader = new System.Diagnostics.Process();
                     procPlgDownloader.StartInfo = new System.Diagnostics.ProcessStartInfo();
-                    procPlgDownloader.StartInfo.FileName = string.Format("\"{0}\"", updaterFilePath);
+                    procPlgDownloader.StartInfo.FileName = updaterFilePath;
                     procPlgDownloader.StartInfo.Arguments = string.Format("\"{0}\"", pluginArchiveFilePath);
                     procPlgDownloader.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
                     procPlgDownloader.Start();
