@@ -101,6 +101,7 @@ namespace ExporterModelo
         public const int ELEMENT = 0;
         public const int INSTANCE = 1;
         public const int LINK = 2;
+        public enum Type { ROOT = MyInstance.ROOT, ELEMENT = MyInstance.ELEMENT, FAMILYINSTANCE = MyInstance.INSTANCE, LINK = MyInstance.LINK };
 
         public MyInstance(long id, BRINOFEN.mxLayer layer, Transform transform, int type)
         {

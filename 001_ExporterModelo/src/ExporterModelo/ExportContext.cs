@@ -13,7 +13,6 @@ using System.IO;
 
 using BRINOFEN;
 
-using m3dExporter.UI;
 
 namespace ExporterModelo
 {

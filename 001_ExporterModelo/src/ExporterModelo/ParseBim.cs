@@ -266,5 +266,29 @@ namespace ExporterModelo
             }
         }
 
+        /// <summary>
+        /// Reads the element's BIM data, and records its family and its parameters' units on the
+        /// entry of bimDoc for the element's document, whose key is built as ExportContext builds
+        /// it: the link element id, "_" and the file name.
+        /// </summary>
+        public static BimInfo get(Autodesk.Revit.DB.Element element, Document document, int linkElementId, Dictionary<string, BRINOFEN.mxDocument> bimDoc)
+        {
+            BimInfo bimInfo = new BimInfo();
+            bimInfo.fileName = linkElementId + "_" + document.PathName.Substring(document.PathName.LastIndexOf("\\") + 1);
+
+            ElementType type = document.GetElement(element.GetTypeId()) as ElementType;
+            getFunctionAndCategory(bimInfo, element, type, document);
+            bimInfo.type = getAttribute(element, document, typeParameters);
+            bimInfo.level = getAttribute(element, document, levelParameters);
+            getParameter(element, document, bimInfo.parameters);
+
+            if (type != null)
+            {
+                bimInfo.family = type.FamilyName ?? "";
+                bimDoc[bimInfo.fileName].addFamily(type, document, bimInfo.family);
+            }
+            bimDoc[bimInfo.fileName].addUnits(bimInfo.parameters);
+            return bimInfo;
+        }
     }
 }

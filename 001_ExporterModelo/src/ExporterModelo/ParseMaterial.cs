@@ -55,21 +55,21 @@ namespace ExporterModelo
 
                     string my_name = col.Red + "_" + col.Blue + "_" + col.Green;
 
-                    mxMaterial myMaterial = new mxMaterial()
+                    mxMaterial nodeMaterial = new mxMaterial()
                     {
                         id = my_id,
                         name = my_name,
                     };
 
-                    myMaterial.diffuse[0] = col.Red / 255.0;
-                    myMaterial.diffuse[1] = col.Green / 255.0;
-                    myMaterial.diffuse[2] = col.Blue / 255.0;
+                    nodeMaterial.diffuse[0] = col.Red / 255.0;
+                    nodeMaterial.diffuse[1] = col.Green / 255.0;
+                    nodeMaterial.diffuse[2] = col.Blue / 255.0;
                     // This stores one minus the node transparency. A fully opaque node (0)
                     // therefore gives 1.0.
-                    myMaterial.transparent = 1.0 - node.Transparency;
+                    nodeMaterial.transparent = 1.0 - node.Transparency;
 
-                    scene.materials.Add(myMaterial);
-                    return myMaterial;
+                    scene.materials.Add(nodeMaterial);
+                    return nodeMaterial;
                 }
                 else
                 {
