@@ -13,5 +13,12 @@ namespace ExporterModelo {
     /// </summary>
     public static string US_ENDPOINT = "http://plugin.exporter.example/info/revit.json";
     public static string CN_ENDPOINT = "http://plugin-cn.exporter.example/info/revit_cn.json";
+
+    /// <summary>
+    /// The GraphQL address of the multi-file upload; the environment variable
+    /// MODELO_GRAPHQL_ENDPOINT replaces it when set.
+    /// </summary>
+    public static string GRAPHQL_ENDPOINT =
+      System.Environment.GetEnvironmentVariable("MODELO_GRAPHQL_ENDPOINT") ?? "https://portal.example/graphql";
   }
 }

@@ -460,7 +460,7 @@ namespace ExporterModelo
         /// </summary>
         public void Upload(string modeloUploadToken, string modelName, IList<string> filePaths)
         {
-            tokenAccessUri = "https://portal.example/graphql";
+            tokenAccessUri = GlobalVars.GRAPHQL_ENDPOINT;
             var uploadSession = GetUploadSessionByToken(modeloUploadToken, modelName, filePaths);
             UploadToS3(filePaths, uploadSession);
             NotifyUploadEnd(modeloUploadToken, uploadSession);
