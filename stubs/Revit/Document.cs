@@ -316,7 +316,6 @@ namespace Autodesk.Revit.DB
             !view.HiddenElements.Contains(e.Id.IntegerValue) && (e.Category == null || e.Category.get_Visible(view))).ToList();
 
         public FilteredElementCollector OfClass(Type type) { filters.Add(type.IsInstanceOfType); return this; }
-        public FilteredElementCollector OfCategory(BuiltInCategory category) { filters.Add(e => e.Category?.Id.IntegerValue == (int)category); return this; }
         public FilteredElementCollector WherePasses(ElementFilter filter) { filters.Add(filter.PassesFilter); return this; }
         public IList<Element> ToElements() => this.ToList();
         public IEnumerator<Element> GetEnumerator() => Source.Where(e => filters.All(f => f(e))).GetEnumerator();
