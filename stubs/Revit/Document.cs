@@ -143,7 +143,7 @@ namespace Autodesk.Revit.DB
 
             foreach (var f in Arr(j, "failures"))
                 Failures.Add(new FailureMessageAccessor((string)f["severity"] == "error" ? FailureSeverity.Error : FailureSeverity.Warning,
-                    (string)f["description"] ?? "", Arr(f, "elements").Select(i => new ElementId((int)i)).ToList()));
+                    Arr(f, "elements").Select(i => new ElementId((int)i)).ToList()));
             foreach (var d in Arr(j, "dialogs"))
                 Dialogs.Add(d.Type == JTokenType.String ? ((string)d, true) : ((string)d["id"], (bool?)d["task"] ?? true));
             foreach (var b in Arr(j, "bindings"))
@@ -387,12 +387,6 @@ namespace Autodesk.Revit.DB
             doc.IsModified = true;
             return Status = TransactionStatus.Committed;
         }
-
-        public TransactionStatus RollBack()
-        {
-            if (doc.Open == this) doc.Open = null;
-            return Status = TransactionStatus.RolledBack;
-        }
     }
 
     public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
@@ -403,11 +397,8 @@ namespace Autodesk.Revit.DB
     {
         readonly List<ElementId> ids;
         internal bool Deleted;
-        internal FailureMessageAccessor(FailureSeverity s, string text, List<ElementId> ids) { Severity = s; Text = text; this.ids = ids; }
+        internal FailureMessageAccessor(FailureSeverity s, List<ElementId> ids) { Severity = s; this.ids = ids; }
         internal FailureSeverity Severity { get; }
-        internal string Text { get; }
-        public FailureSeverity GetSeverity() => Severity;
-        public string GetDescriptionText() => Text;
         public ICollection<ElementId> GetFailingElementIds() => ids.ToList();
     }
 
@@ -581,7 +572,6 @@ namespace Autodesk.Revit.ApplicationServices
         internal Autodesk.Revit.UI.UIDocument Active;
         internal Application() { Controlled = new ControlledApplication(this); }
 
-        public string VersionNumber => "2022";
         public string SharedParametersFilename { get; set; }
         public Autodesk.Revit.Creation.Application Create { get; } = new Autodesk.Revit.Creation.Application();
         /// <summary>Every event raised so far, in order (for tests to inspect).</summary>

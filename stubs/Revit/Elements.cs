@@ -143,7 +143,6 @@ namespace Autodesk.Revit.DB
     /// <summary>An element placing one or more family types' geometry, each with a transform.</summary>
     public class FamilyInstance : Element
     {
-        public FamilySymbol Symbol => Document.GetElement(Placements[0].type) as FamilySymbol;
         public Transform GetTransform() => new Transform(Placements[0].transform);
     }
 
@@ -151,7 +150,6 @@ namespace Autodesk.Revit.DB
     {
         internal Document Linked;
         internal Transform LinkTransform;
-        public Document GetLinkDocument() => Linked;
         public Transform GetTotalTransform() => new Transform(LinkTransform);
         public override BoundingBoxXYZ get_BoundingBox(View view)
         {
@@ -208,7 +206,6 @@ namespace Autodesk.Revit.DB
     {
         internal BoundingBoxXYZ SectionBox;
         internal CameraInfo Camera;
-        public bool IsPerspective => Camera.IsPespective;
         public bool IsSectionBoxActive => SectionBox != null;
         public BoundingBoxXYZ GetSectionBox()
         {

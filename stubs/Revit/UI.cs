@@ -131,11 +131,9 @@ namespace Autodesk.Revit.UI
 
     public class PushButton : RibbonItem
     {
-        object image; // kept untyped: Mono has no WPF, and the field must not need it to load the type
         internal PushButton(PushButtonData d) { Data = d; Name = d.Name; ItemText = d.Text; }
         public PushButtonData Data { get; }
-        public System.Windows.Media.ImageSource LargeImage { set { image = value; } }
-        public bool HasLargeImage => image != null;
+        public System.Windows.Media.ImageSource LargeImage { set { } }
         public ContextualHelp ContextualHelp { get; private set; }
         public void SetContextualHelp(ContextualHelp contextualHelp) { ContextualHelp = contextualHelp; }
     }
