@@ -490,6 +490,9 @@ namespace ExporterModelo.Tests
         {
             string dir = Support.TempDir();
             var doc = House();
+            // A placed family type without parameters, ahead of the one with them.
+            ((JArray)doc["types"]).Add(JObject.FromObject(new { id = 31, family = "Box", name = "Box 1", parameters = new object[0], faces = new[] { new { box = Cube(0, 0, 0), material = 21 } } }));
+            ((JArray)doc["elements"]).AddFirst(JObject.FromObject(new { id = 43, name = "Boxes", type = 31, parameters = new[] { Lvl(10), Mark("B1") }, placements = new[] { new { origin = new[] { 2.0, 0, 0 } } } }));
             Export(dir, doc, new ExportOptions { ExportBim = true });
             var scene = Json(dir, "scene.json");
             var bim = Json(dir, "bim.json");
@@ -518,7 +521,8 @@ namespace ExporterModelo.Tests
                 Assert.Equal(scene["nodes"].Select((n, i) => (n, i)).Where(p => (long)p.n["elementId"] == (long)e["id"]).Select(p => p.i), item["N"].Select(n => (int)n));
             }
 
-            foreach (var t in doc["types"])
+            Assert.Equal(new[] { "Chair" }, ((JObject)file["families"]).Properties().Select(p => p.Name));
+            foreach (var t in doc["types"].Where(t => t["parameters"].Any()))
                 Assert.Equal(t["parameters"].Select(p => (string)p["name"]), JObject.Parse((string)file["families"][(string)t["family"]]).Properties().Select(p => p.Name));
             var units = doc["elements"].SelectMany(e => e["parameters"]).Where(p => p["spec"] != null && console4d.UnitsDatabase.bypassUnits.ContainsKey(new ForgeTypeId((string)p["spec"])));
             Assert.Equal(units.Select(p => ((string)p["name"], console4d.UnitsDatabase.bypassUnits[new ForgeTypeId((string)p["spec"])])),

@@ -71,7 +71,7 @@ namespace ExporterModelo.Tests
         }
 
         [Fact]
-        public void Dam_WithMx3AndBim_UploadsTheExportersFilesThroughGraphQL()
+        public void Dam_WithMx3_UploadsTheExportersFilesThroughGraphQL()
         {
             string dir = Support.TempDir(), path = Support.WriteDocument(dir, "house", House);
             using (var server = new Server("1.8.8", path, Token))
@@ -156,12 +156,11 @@ namespace ExporterModelo.Tests
             return Directory.Exists(root) ? Directory.GetDirectories(root) : new string[0];
         }
 
-        /// <summary>Sets the token (and MX3 with BIM), clicks Upload.</summary>
+        /// <summary>Sets the token (and MX3), clicks Upload.</summary>
         static void Drive(Form form, string token, bool mx3)
         {
             Support.Control<TextBox>(form, "textBoxToken").Text = token;
             Support.Control<CheckBox>(form, "checkBoxMX3").Checked = mx3;
-            if (mx3) Support.Control<CheckBox>(form, "checkBoxBim").Checked = true;
             Support.Control<Button>(form, "buttonUpload").PerformClick();
         }
 

@@ -332,10 +332,10 @@ namespace ExporterModelo
             foreach (var item in families)
             {
                 BimInfo family = item.Value;
-                // A family without parameters writes no key, but the comma or newline after it is
-                // still written.
+                // A family without parameters writes no key; a comma goes only between written families.
                 if (family.parameters.Count > 0)
                 {
+                    if (i++ > 0) s.Write(",\n");
                     sb.Append("   \"").Append(family.family.Replace("\"", "\\\"").Replace("\t", " ")).Append("\": \"{");
                     s.Write(sb.ToString());
                     sb.Clear();
@@ -350,15 +350,8 @@ namespace ExporterModelo
                     s.Write(sb.ToString());
                     sb.Clear();
                 }
-
-                if(i == families.Count-1) {
-                    s.Write("\n");
-                } else {
-                    s.Write(",\n");
-                }
-                i++;
             }
-            s.Write("  },\n");
+            s.Write("\n  },\n");
         }
 
         //write level 

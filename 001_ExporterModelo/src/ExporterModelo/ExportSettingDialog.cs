@@ -64,7 +64,7 @@ namespace ExporterModelo
             ExportOptions options = new ExportOptions();
             options.ExportTextures = checkBoxTextures.Checked;
             options.ExportLines = checkBoxLines.Checked;
-            options.ExportBim = checkBoxBim.Checked;
+            options.ExportBim = checkBoxBim.Checked || checkBoxMX3.Checked; // MX3 always carries bim.json and view.xml
             options.UseRenderAppearance = checkBoxRenderAppearance.Checked;
             options.ExportMX3 = checkBoxMX3.Checked;
             options.ExportLOD = (int)numericUpDownLOD.Value;
