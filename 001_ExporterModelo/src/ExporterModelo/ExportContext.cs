@@ -267,42 +267,49 @@ namespace ExporterModelo
                     }
                 }
 
-                mxMesh mesh = new mxMesh();
-                mesh.vertexFormat = m_scene.findVertexFormat(1, false, false, false);
-
-                mesh.numVertices = (uint)edgeVertices.Count;
-                mesh.numIndices = (uint)edgeVertices.Count;
-
-                // Each vertex has 3 floats. Segment k writes floats 6k through 6k+5, and the
-                // indices simply run from 0 to n−1.
-                mesh.vertices = new float[mesh.numVertices * 3];
-                mesh.indices = new uint[mesh.numIndices];
-
-                for (int j = 0; j < edgeVertices.Count; j += 2)
-                {
-                    XYZ v1 = edgeVertices[j];
-                    XYZ v2 = edgeVertices[j + 1];
-
-                    int kk = j / 2;
-
-                    mesh.vertices[kk * 6] = (float)v1.X;
-                    mesh.vertices[kk * 6 + 1] = (float)v1.Y;
-                    mesh.vertices[kk * 6 + 2] = (float)v1.Z;
-
-                    mesh.vertices[kk * 6 + 3] = (float)v2.X;
-                    mesh.vertices[kk * 6 + 4] = (float)v2.Y;
-                    mesh.vertices[kk * 6 + 5] = (float)v2.Z;
-
-                }
-                for (int j = 0; j < edgeVertices.Count; ++j)
-                {
-                    mesh.indices[j] = (uint)j;
-                }
+                mxMesh mesh = EdgeMesh(edgeVertices, m_scene);
 
                 CurrentInstance.nodes.Add(Tuple.Create(m_defaultLineMaterial, mesh));
             }
             return RenderNodeAction.Proceed;
 
+        }
+
+        /// <summary>One line mesh of two-point segments, positions only, indices 0 to n-1.</summary>
+        internal static mxMesh EdgeMesh(List<XYZ> edgeVertices, mxScene scene)
+        {
+            mxMesh mesh = new mxMesh();
+            mesh.vertexFormat = scene.findVertexFormat(1, false, false, false);
+
+            mesh.numVertices = (uint)edgeVertices.Count;
+            mesh.numIndices = (uint)edgeVertices.Count;
+
+            // Each vertex has 3 floats. Segment k writes floats 6k through 6k+5, and the
+            // indices simply run from 0 to n−1.
+            mesh.vertices = new float[mesh.numVertices * 3];
+            mesh.indices = new uint[mesh.numIndices];
+
+            for (int j = 0; j < edgeVertices.Count; j += 2)
+            {
+                XYZ v1 = edgeVertices[j];
+                XYZ v2 = edgeVertices[j + 1];
+
+                int kk = j / 2;
+
+                mesh.vertices[kk * 6] = (float)v1.X;
+                mesh.vertices[kk * 6 + 1] = (float)v1.Y;
+                mesh.vertices[kk * 6 + 2] = (float)v1.Z;
+
+                mesh.vertices[kk * 6 + 3] = (float)v2.X;
+                mesh.vertices[kk * 6 + 4] = (float)v2.Y;
+                mesh.vertices[kk * 6 + 5] = (float)v2.Z;
+
+            }
+            for (int j = 0; j < edgeVertices.Count; ++j)
+            {
+                mesh.indices[j] = (uint)j;
+            }
+            return mesh;
         }
 
         public void OnFaceEnd(FaceNode node)

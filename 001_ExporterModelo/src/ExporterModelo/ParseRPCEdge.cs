@@ -31,20 +31,7 @@ namespace ExporterModelo
             }
             if (edgeVertices.Count == 0) return null;
 
-            mxMesh mesh = new mxMesh();
-            mesh.vertexFormat = scene.findVertexFormat(1, false, false, false);
-            mesh.numVertices = (uint)edgeVertices.Count;
-            mesh.numIndices = (uint)edgeVertices.Count;
-            mesh.vertices = new float[mesh.numVertices * 3];
-            mesh.indices = new uint[mesh.numIndices];
-            for (int j = 0; j < edgeVertices.Count; ++j)
-            {
-                mesh.vertices[j * 3] = (float)edgeVertices[j].X;
-                mesh.vertices[j * 3 + 1] = (float)edgeVertices[j].Y;
-                mesh.vertices[j * 3 + 2] = (float)edgeVertices[j].Z;
-                mesh.indices[j] = (uint)j;
-            }
-            return mesh;
+            return ExportContext.EdgeMesh(edgeVertices, scene);
         }
     }
 }
