@@ -94,7 +94,7 @@ namespace ExporterModeloRibbon
             }
             bool isUpdateNeeded = false;
             //Check if update is needed
-            if (version.CompareTo(latestVersion) < 0) {
+            if (new Version(version).CompareTo(new Version(latestVersion)) < 0) {
                 isUpdateNeeded = true;
             }
 
@@ -143,8 +143,9 @@ namespace ExporterModeloRibbon
                     procPlgDownloader.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
                     procPlgDownloader.Start();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    MessageBox.Show("Failed to start the plugin updater: " + ex.Message);
                 }
             }
             else

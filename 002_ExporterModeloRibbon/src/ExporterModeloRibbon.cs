@@ -61,8 +61,8 @@ namespace ExporterModeloRibbon
         void CheckWarnings(object sender, FailuresProcessingEventArgs e)
         {
             FailuresAccessor failuresAccessor = e.GetFailuresAccessor();
-            IList<FailureMessageAccessor> fas = failuresAccessor.GetFailureMessages();
             failuresAccessor.DeleteAllWarnings();
+            IList<FailureMessageAccessor> fas = failuresAccessor.GetFailureMessages();
             foreach (var each in fas)
             {
                 try
@@ -92,15 +92,18 @@ namespace ExporterModeloRibbon
                 if (failureCount < 10)
                 {
                     ++failureCount;
+                    e.SetProcessingResult(FailureProcessingResult.ProceedWithCommit);
                 }
                 else
                 {
                     MmfModel.writeMmf(-1, "Can not handle Revit warnings.");
+                    failureCount = 0;
+                    e.SetProcessingResult(FailureProcessingResult.ProceedWithRollBack);
                 }
-                e.SetProcessingResult(FailureProcessingResult.ProceedWithCommit);
             }
             else
             {
+                failureCount = 0;
                 e.SetProcessingResult(FailureProcessingResult.Continue);
             }
         }

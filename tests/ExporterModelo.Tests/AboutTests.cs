@@ -16,15 +16,15 @@ namespace ExporterModelo.Tests
     /// </summary>
     public class AboutTests
     {
-        /// <summary>A served version above the add-in's (compared as strings) downloads the plugin
+        /// <summary>A served version above the add-in's (compared as version numbers) downloads the plugin
         /// into the temp folder, byte for byte, and the dialog can't close until it is there; an
         /// equal one says so and downloads nothing.</summary>
         [Theory]
-        [InlineData("1.9.0")]
+        [InlineData("1.10.0")]
         [InlineData("1.8.8")]
         public void CheckUpdates_DownloadsANewerPlugin_OrSaysItIsTheLatest(string served)
         {
-            bool newer = GlobalVars.VERSION.CompareTo(served) < 0;
+            bool newer = new Version(GlobalVars.VERSION) < new Version(served);
             string plugin = Path.Combine(Support.TempDir(), "ModeloPlugin-" + Guid.NewGuid().ToString("N") + ".msi");
             var bytes = new byte[200000];
             new Random(7).NextBytes(bytes);

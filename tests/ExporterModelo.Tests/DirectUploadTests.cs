@@ -107,6 +107,7 @@ namespace ExporterModelo.Tests
             Assert.Empty(Directory.GetFiles(outDir));
         }
 
+        /// <summary>Warnings are dismissed first: only the elements of the failures left are deleted.</summary>
         [Fact]
         public void CheckWarnings_DeletesWarningsAndFailingElements_OrContinuesWhenNoneArePending()
         {
@@ -129,8 +130,8 @@ namespace ExporterModelo.Tests
                 Document document = host.LoadDocument(failing);
                 FailuresProcessingEventArgs round = Commit(host, document);
                 Assert.True(round.GetFailuresAccessor().WarningsDeleted);
-                Assert.Equal(failures.SelectMany(f => f.elements), round.GetFailuresAccessor().DeletedElementIds.Select(i => i.IntegerValue).OrderBy(i => i));
-                Assert.Equal(new[] { 500 }, ElementsLeft(document, 500, 501, 502));
+                Assert.Equal(new[] { 502 }, round.GetFailuresAccessor().DeletedElementIds.Select(i => i.IntegerValue));
+                Assert.Equal(new[] { 500, 501 }, ElementsLeft(document, 500, 501, 502));
                 Assert.Equal(FailureProcessingResult.ProceedWithCommit, round.GetProcessingResult());
 
                 resolveFirst = true;
@@ -143,19 +144,26 @@ namespace ExporterModelo.Tests
             finally { Stop(companion); }
         }
 
+        /// <summary>Ten rounds with failures left are committed; the eleventh is rolled back and
+        /// told to the companion. A round without failures starts the count again.</summary>
         [Fact]
-        public void CheckWarnings_AfterTenRounds_TellsCompanionItCantHandleThem()
+        public void CheckWarnings_AfterTenRounds_RollsBackAndTellsCompanionItCantHandleThem()
         {
             string dir = Support.TempDir();
-            string doc = Support.WriteDocument(dir, "warned", Walled(new[] { new { severity = "warning", description = "Walls overlap.", elements = new[] { 501 } } }));
+            string doc = Support.WriteDocument(dir, "failing", Walled(new[] { new { severity = "error", description = "Can't keep elements joined.", elements = new[] { 501 } } }));
+            string warned = Support.WriteDocument(dir, "warned", Walled(new[] { new { severity = "warning", description = "Walls overlap.", elements = new[] { 501 } } }));
             var (host, companion) = Start(doc, Path.Combine(dir, "out.m3d"));
             try
             {
-                for (int round = 1; round <= 11; round++)
+                for (int round = 1; round <= 5; round++)
+                    Assert.Equal(FailureProcessingResult.ProceedWithCommit, Commit(host, host.LoadDocument(doc)).GetProcessingResult());
+                Assert.Equal(FailureProcessingResult.Continue, Commit(host, host.LoadDocument(warned)).GetProcessingResult());
+                for (int round = 1; round <= 10; round++)
                 {
                     Assert.False(File.Exists(StatusPath), "a status before round " + round);
                     Assert.Equal(FailureProcessingResult.ProceedWithCommit, Commit(host, host.LoadDocument(doc)).GetProcessingResult());
                 }
+                Assert.Equal(FailureProcessingResult.ProceedWithRollBack, Commit(host, host.LoadDocument(doc)).GetProcessingResult());
                 Assert.Contains("status -1: Can not handle Revit warnings.", Finish(companion));
                 Assert.Equal(1, companion.ExitCode);
             }
