@@ -25,6 +25,7 @@ namespace ExporterModelo.Tests
         static object Mark(string v) => new { name = "Mark", value = v };
         static object Colour(double[] box, params int[] rgb) => new { box, color = rgb };
         static readonly object[] OneView = { new { id = 1, name = "3D", eye = new[] { 20.0, 20, 20 }, direction = new[] { -1.0, -1, -1 } } };
+        static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGM4kWIEAANWAV/oF4RSAAAAAElFTkSuQmCC");
 
         /// <summary>Two levels, a room, two materials, a family type placed twice, a wall with two
         /// materials and a face with a colour of its own; a Windows path as Revit gives.</summary>
@@ -284,31 +285,36 @@ namespace ExporterModelo.Tests
             Assert.Equal(3, scene["meshes"].Count());
         }
 
+        /// <summary>The link, in a folder of its own with its material's texture, is hidden in the
+        /// first view: in the second it is built right after the wall reused from the first.</summary>
         [Fact]
         public void LinkedDocumentGoesUnderItsOwnBimKeyAndIntoLinks()
         {
-            string dir = Support.TempDir();
+            string dir = Support.TempDir(), annexDir = Directory.CreateDirectory(Path.Combine(dir, "annex")).FullName;
+            string dbName = "Concrete - Precast Concrete";
+            File.WriteAllBytes(Path.Combine(annexDir, new MaterialDatabase().materials[dbName].Item3.ToLower()), Png);
             var annex = JObject.FromObject(new
             {
-                path = @"C:\models\annex.rvt",
                 levels = new[] { new { id = 10, name = "Annex L1", elevation = 3.0 } },
-                elements = new[] { new { id = 5, name = "Annex wall", parameters = new[] { Lvl(10), Mark("X") }, faces = new[] { Colour(Cube(0, 0, 0, 2), 10, 20, 30) } } },
+                materials = new[] { new { id = 20, name = dbName } },
+                elements = new[] { new { id = 5, name = "Annex wall", parameters = new[] { Lvl(10), Mark("X") }, faces = new[] { new { box = Cube(0, 0, 0, 2), material = 20 } } } },
             });
-            Support.WriteDocument(dir, "annex", annex);
+            string annexFile = Support.WriteDocument(annexDir, "annex", annex);
             var main = JObject.FromObject(new
             {
                 path = @"C:\models\main.rvt",
                 levels = new[] { new { id = 10, name = "Ground", elevation = 0.0 } },
-                views = OneView,
+                views = new[] { new { id = 1, name = "Without annex", hiddenElements = new[] { 60 } }, new { id = 2, name = "All", hiddenElements = new int[0] } },
                 elements = new[] { new { id = 40, name = "Wall", parameters = new[] { Lvl(10), Mark("W") }, faces = new[] { Colour(Cube(0, 0, 0), 40, 50, 60) } } },
-                links = new[] { new { id = 60, name = "Annex", path = "annex.json", type = 61, transform = new { origin = new[] { 100.0, 0, 0 } } } },
+                links = new[] { new { id = 60, name = "Annex", path = "annex/annex.json", type = 61, transform = new { origin = new[] { 100.0, 0, 0 } } } },
             });
-            Export(dir, main, new ExportOptions { ExportBim = true, ExportLines = false });
+            Export(dir, main, new ExportOptions { ExportBim = true, ExportLines = false, ExportTextures = true });
             var bim = Json(dir, "bim.json");
             var scene = Json(dir, "scene.json");
 
             int link = (int)main["links"][0]["id"];
-            string mainKey = "0_main.rvt", linkKey = link + "_annex.rvt";
+            // The key holds what follows the last '\' of the path: here, a real one, all of it.
+            string mainKey = "0_main.rvt", linkKey = link + "_" + annexFile;
             Assert.Equal(new[] { mainKey, linkKey }, bim.Properties().Select(p => p.Name));
             Assert.Equal(new[] { linkKey }, bim[mainKey]["links"].Select(l => (string)l));
             Assert.Empty(bim[linkKey]["links"]);
@@ -322,6 +328,10 @@ namespace ExporterModelo.Tests
             // The linked element's node sits where the link transform puts it.
             var node = NodesOf(scene, packed).Single();
             Near(Cube(0, 0, 0, 2).Select((v, i) => v + (i % 3 == 0 ? (double)main["links"][0]["transform"]["origin"][0] : 0)), node["bbox"].Select(v => (double)v));
+            Assert.Single(NodesOf(scene, 40));
+            // The link's texture is found beside the link, converted and written beside the scene.
+            string texture = (string)scene["textures"].Single()["name"];
+            Assert.True(File.Exists(Path.Combine(dir, "out", texture)), texture);
         }
 
         [Fact]
@@ -330,7 +340,7 @@ namespace ExporterModelo.Tests
             string dir = Support.TempDir();
             string dbName = "Concrete - Precast Concrete";
             var db = new MaterialDatabase().materials[dbName];
-            File.WriteAllBytes(Path.Combine(dir, db.Item3.ToLower()), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGM4kWIEAANWAV/oF4RSAAAAAElFTkSuQmCC"));
+            File.WriteAllBytes(Path.Combine(dir, db.Item3.ToLower()), Png);
             var doc = JObject.FromObject(new
             {
                 views = OneView,
@@ -471,10 +481,10 @@ namespace ExporterModelo.Tests
             }
             const string Q = "\\\"";
             Assert.Equal(Q + "Count" + Q + ":7", Text("Count"));
-            Assert.Equal(Q + "Length" + Q + ":" + 3.14159.ToString("0.##"), Text("Length"));
+            Assert.Equal(Q + "Length" + Q + ":3.14", Text("Length"));
             Assert.Equal(Q + "Huge" + Q + ":1E37", Text("Huge"));
             Assert.Equal(Q + "Tiny" + Q + ":-1E37", Text("Tiny"));
-            Assert.Equal(Q + "Note" + Q + ":" + Q + @"say \\\""hi\\\""\\ it s" + Q, Text("Note"));
+            Assert.Equal(Q + "Note" + Q + ":" + Q + @"say \\\""hi\\\""\\\\ it s" + Q, Text("Note"));
             Assert.Equal(Q + @"Width  \\\""net\\\""" + Q + ":2", Text("Width, \"net\""));
             Assert.Equal(Q + "Host" + Q + ":10", Text("Host"));
             Assert.Equal("", Text("Empty"));
@@ -485,6 +495,8 @@ namespace ExporterModelo.Tests
             Assert.Equal(Q + "Depth" + Q + ":100", Text("Depth"));
         }
 
+        /// <summary>On a machine whose culture writes a decimal comma; type and category names
+        /// with quotes.</summary>
         [Fact]
         public void BimJsonHoldsLevelsRoomsElementsFamiliesAndUnits()
         {
@@ -493,13 +505,20 @@ namespace ExporterModelo.Tests
             // A placed family type without parameters, ahead of the one with them.
             ((JArray)doc["types"]).Add(JObject.FromObject(new { id = 31, family = "Box", name = "Box 1", parameters = new object[0], faces = new[] { new { box = Cube(0, 0, 0), material = 21 } } }));
             ((JArray)doc["elements"]).AddFirst(JObject.FromObject(new { id = 43, name = "Boxes", type = 31, parameters = new[] { Lvl(10), Mark("B1") }, placements = new[] { new { origin = new[] { 2.0, 0, 0 } } } }));
-            Export(dir, doc, new ExportOptions { ExportBim = true });
+            var chairs = doc["elements"].First(e => (int)e["id"] == 41);
+            doc["types"][0]["name"] = "Chair \"1\"";
+            ((JArray)chairs["parameters"]).Add(JObject.FromObject(new { id = -1002003, storage = "ElementId", value = 30 }));
+            ((JArray)chairs["parameters"]).Add(JObject.FromObject(new { id = -1140362, storage = "None", valueString = "Seats \"A\"" }));
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try { Export(dir, doc, new ExportOptions { ExportBim = true }); }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
             var scene = Json(dir, "scene.json");
             var bim = Json(dir, "bim.json");
             var file = (JObject)bim["0_house.rvt"];
             Assert.Single(bim.Properties());
 
-            Assert.Equal(doc["levels"].Select(l => ((string)l["name"], ((double)l["elevation"]).ToString())),
+            Assert.Equal(doc["levels"].Select(l => ((string)l["name"], ((double)l["elevation"]).ToString(new System.Globalization.CultureInfo("de-DE")))),
                          file["levels"].Cast<JProperty>().Select(p => (p.Name, (string)p.Value)));
             foreach (var r in doc["rooms"])
             {
@@ -520,6 +539,8 @@ namespace ExporterModelo.Tests
                 Assert.Equal((string)e["parameters"].First(p => (string)p["name"] == "Mark")["value"], (string)JObject.Parse((string)item["P"])["Mark"]);
                 Assert.Equal(scene["nodes"].Select((n, i) => (n, i)).Where(p => (long)p.n["elementId"] == (long)e["id"]).Select(p => p.i), item["N"].Select(n => (int)n));
             }
+            var chairsItem = file["elements"][LevelName(doc, chairs)]["41"];
+            Assert.Equal(("Chair \"1\"", "Seats \"A\""), ((string)chairsItem["T"], (string)chairsItem["C"]));
 
             Assert.Equal(new[] { "Chair" }, ((JObject)file["families"]).Properties().Select(p => p.Name));
             foreach (var t in doc["types"].Where(t => t["parameters"].Any()))
@@ -536,6 +557,7 @@ namespace ExporterModelo.Tests
             string dir = Support.TempDir();
             var doc = House();
             doc.Remove("path"); // scene.json takes the file name as it is (Windows names have no '\')
+            doc["views"][0]["name"] = "3D \"east\" \\ 2";
             var x = Expected(doc, false);
             var context = Export(dir, doc, new ExportOptions { ExportMX3 = true, ExportBim = true, ExportLines = false });
             Assert.Equal(0, context.Status);
@@ -551,6 +573,7 @@ namespace ExporterModelo.Tests
             }
             Assert.Equal(x.Nodes, (int)viewJson["view.bin"]["nodes"]);
             Assert.Equal(x.Nodes, (int)sceneJson["scene"]["nodes"]);
+            Assert.Equal((string)doc["views"][0]["name"], (string)sceneJson["view"]["name"]);
             Assert.Equal(view.Length, (long)viewJson["view.bin"]["byteLength"]);
             foreach (string aux in new[] { "bim.json", "view.xml" })
                 if (viewJson[aux] != null) Assert.Equal(new FileInfo(Out(aux)).Length, (long)viewJson[aux]["byteLength"]);

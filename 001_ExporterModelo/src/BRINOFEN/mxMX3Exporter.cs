@@ -92,14 +92,14 @@ namespace BRINOFEN
             // Normals are packed into one signed byte each plus a zero pad, so 12 bytes become 4.
             // The loop below then copies any texcoord and colour floats unchanged.
             if(m.vertexFormat.hasNormal) { // nx, ny, nz format RGBA
-                w.Write((byte)(m.vertices[idx+3] * 127.0));
-                w.Write((byte)(m.vertices[idx+4] * 127.0));
-                w.Write((byte)(m.vertices[idx+5] * 127.0));
+                w.Write((sbyte)(m.vertices[idx+3] * 127.0));
+                w.Write((sbyte)(m.vertices[idx+4] * 127.0));
+                w.Write((sbyte)(m.vertices[idx+5] * 127.0));
                 w.Write((byte)0);
+            }
 
-                for(int j = 6; j < length; j++) {
-                    w.Write(m.vertices[i*length+j]);
-                }
+            for(int j = m.vertexFormat.hasNormal ? 6 : 3; j < length; j++) {
+                w.Write(m.vertices[i*length+j]);
             }
           }
 
@@ -327,9 +327,10 @@ namespace BRINOFEN
           // Mesh pos follows the vertex-count order that close() applies before writing mesh0.bin.
           m.pos = i;
           // This precomputes the total vertex byte size so index offsets start after all vertex
-          // data. Triangles subtract 8 bytes per vertex because normals shrink from 12 bytes to 4.
+          // data. Formats with normals subtract 8 bytes per vertex because normals shrink from 12
+          // bytes to 4.
           UInt32 ad = m.vertexFormat.stride * m.numVertices;
-          if ( m.vertexFormat.primitive == (UInt32)mxVertexFormat.TRIANGLES )
+          if ( m.vertexFormat.hasNormal )
           {
             ad = (m.vertexFormat.stride - 8) * m.numVertices;
           }
@@ -367,8 +368,9 @@ namespace BRINOFEN
 
           for ( int j = 0; j < l.nodes.Count; ++j )
           {
-            l.nodes[j].Layer = pos++;
+            l.nodes[j].Layer = pos;
           }
+          pos += 1;
         }
 
         for ( int i = 0; i < scene.nodes.Count; ++i )
@@ -456,7 +458,7 @@ namespace BRINOFEN
           mxMesh m = scene.meshes[i];
 
           UInt32 length = m.vertexFormat.stride * m.numVertices;
-          if ( m.vertexFormat.primitive == (UInt32)mxVertexFormat.TRIANGLES )
+          if ( m.vertexFormat.hasNormal )
           {
             length = (m.vertexFormat.stride - 8) * m.numVertices;
           }
@@ -682,7 +684,7 @@ namespace BRINOFEN
       double phi = Math.Asin(-view.viewDirection[2]);
       double theta = Math.Atan2(-view.viewDirection[1], -view.viewDirection[0]);
       strView += "\"view\":{\n" +
-        "  \"name\": \"" + view.name + "\",\n" +
+        "  \"name\": \"" + view.name.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",\n" +
         (view.isPerspective ?
           "  \"fov\":" + view.fov.ToString("F2", this.ci) + ",\n" :
           "  \"height\":" + view.height.ToString("F2", this.ci) + ",\n") +

@@ -336,10 +336,10 @@ namespace BRINOFEN {
             uint floatSize = nodes[0].Mesh.vertexFormat.stride / 4;
 
             for (int i = 1; i < nCnt; i++) {
-                // Written as a subtraction so the sum cannot overflow; a group is closed when
+                // The sum is taken in 64 bits so it cannot overflow; a group is closed when
                 // adding this node would push its vertices past the allowance. A single node
                 // already over the limit still forms its own group.
-                if (allowanceNumber - nodes[i].Mesh.numVertices < admittedVerts) {
+                if ((ulong)admittedVerts + nodes[i].Mesh.numVertices > allowanceNumber) {
                     if (i - beginNodeIdx > 1) {
                         ret.Add(mergeNodesIntoOne(nodes.GetRange(beginNodeIdx, i - beginNodeIdx), admittedVerts, admittedIndices));
                     }
@@ -374,10 +374,12 @@ namespace BRINOFEN {
             int nCnt = nodes.Count;
             for (int i = 1; i < nCnt; i++) {
                 // Billboards and materials with transparent below 0.99 always close the current
-                // run, so they are never merged with the nodes that come after them.
+                // run, and a billboard also closes the run it starts, so they are never merged
+                // with the nodes that come after them.
                 if (nodes[i].Mesh.vertexFormat.id != lastVertexFormatId
                     || !nodes[i].Material.name.Equals(lastMaterialName)
                     || nodes[i].Billboard
+                    || nodes[i - 1].Billboard
                     || nodes[i].Material.transparent < 0.99) {
                     // merge a set of nodes: from [begin, i)
                     if (i - beginNodeIdx > 1)

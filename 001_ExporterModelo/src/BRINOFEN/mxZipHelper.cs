@@ -79,8 +79,9 @@ namespace BRINOFEN {
                         filename = filepath;
                     }
                     var readmeEntry = archive.CreateEntry(filename);
-                    using (FileStream sReader = File.Open(filepath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
-                        sReader.CopyTo(readmeEntry.Open());
+                    using (FileStream sReader = File.Open(filepath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    using (Stream entryStream = readmeEntry.Open()) {
+                        sReader.CopyTo(entryStream);
                     }
                 }
             }
@@ -98,8 +99,9 @@ namespace BRINOFEN {
                     filename = filepath;
                 }
                 var readmeEntry = archive.CreateEntry(filename);
-                using (FileStream sReader = File.Open(filepath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
-                    sReader.CopyTo(readmeEntry.Open());
+                using (FileStream sReader = File.Open(filepath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (Stream entryStream = readmeEntry.Open()) {
+                    sReader.CopyTo(entryStream);
                 }
             }
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Globalization;
 using Autodesk.Revit.DB;
 using System.IO;
 using Newtonsoft.Json;
@@ -160,9 +161,9 @@ namespace ExporterModelo
                 MyInstance rootInstance,
                 Dictionary<string, BRINOFEN.mxDocument> bimDoc)
         {
-            FileStream bimStream = new FileStream(outputFilePath , FileMode.Create);
             // collect all element nodes 
             CollectElements(rootInstance, bimDoc);
+            FileStream bimStream = new FileStream(outputFilePath , FileMode.Create);
 
             // The list of all file names is taken once so each document can list the other files
             // as links.
@@ -259,7 +260,7 @@ namespace ExporterModelo
             //category family type
             sb.Append("     \"C\":\"").Append(instance.bimInfo.category).Append("\",\n");
             sb.Append("     \"F\":\"").Append(instance.bimInfo.family.Replace("\"", "\\\"").Replace("\t", " ")).Append("\",\n");
-            sb.Append("     \"T\":\"").Append(instance.bimInfo.type).Append("\",\n");
+            sb.Append("     \"T\":\"").Append(instance.bimInfo.type.Replace("\"", "\\\"").Replace("\t", " ")).Append("\",\n");
             
             //node
             sb.Append("     \"N\":[" ).Append(getNodes(instance)).Append("]\n");
@@ -391,23 +392,23 @@ namespace ExporterModelo
                 instance.Name = instance.Name.Replace("\r\n", " ");
                 instance.Name = instance.Name.Replace("\n", string.Empty);
                 sb.Append("   \"").Append(instance.Name.Replace("\"", "\\\"").Replace("\t", " ")).Append("\": {\n");
-                sb.Append("    \"number\":\"").Append(instance.Number.ToString().Replace("\r\n", " ").Replace("\t", " ")).Append("\",\n");
+                sb.Append("    \"number\":\"").Append(instance.Number.ToString().Replace("\r\n", " ").Replace("\n", " ").Replace("\"", "\\\"").Replace("\t", " ")).Append("\",\n");
                 sb.Append("    \"bbox\": [");
-                // Each number uses three decimals, and commas are removed so that group separators
-                // do not break the array. For example 1234.5 can format as "1,234.500" and is
+                // Each number uses three decimals with a decimal point, whatever the culture, and
+                // any comma is removed so that it cannot break the array. For example 1234.5 is
                 // written as 1234.500.
-                sb.Append(instance.BBox[0].ToString("F3").Replace(",","")).Append(",");
-                sb.Append(instance.BBox[1].ToString("F3").Replace(",", "")).Append(",");
-                sb.Append(instance.BBox[2].ToString("F3").Replace(",", "")).Append(",");
-                sb.Append(instance.BBox[3].ToString("F3").Replace(",", "")).Append(",");
-                sb.Append(instance.BBox[4].ToString("F3").Replace(",", "")).Append(",");
-                sb.Append(instance.BBox[5].ToString("F3").Replace(",", "")).Append("],\n");
+                sb.Append(instance.BBox[0].ToString("F3", CultureInfo.InvariantCulture).Replace(",","")).Append(",");
+                sb.Append(instance.BBox[1].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",");
+                sb.Append(instance.BBox[2].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",");
+                sb.Append(instance.BBox[3].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",");
+                sb.Append(instance.BBox[4].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",");
+                sb.Append(instance.BBox[5].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append("],\n");
                 sb.Append("    \"area\":");
-                sb.Append(instance.Area.ToString("F3").Replace(",", "")).Append(",\n");
+                sb.Append(instance.Area.ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",\n");
                 sb.Append("    \"position\": [");
-                sb.Append(instance.Location[0].ToString("F3").Replace(",", "")).Append(",");
-                sb.Append(instance.Location[1].ToString("F3").Replace(",", "")).Append(",");
-                sb.Append(instance.Location[2].ToString("F3").Replace(",", "")).Append("]\n   }");
+                sb.Append(instance.Location[0].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",");
+                sb.Append(instance.Location[1].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",");
+                sb.Append(instance.Location[2].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append("]\n   }");
                 s.Write(sb.ToString());
                 sb.Clear();
                 if (i != rooms.Count - 1) 

@@ -226,7 +226,7 @@ namespace ExporterModelo
             if (m_currentMaterial == null || node.MaterialId.IntegerValue != m_currentMaterial.id)
             {
                 m_currentMaterial = ParseMaterial.get(node, mat, m_defaultMaterial, m_scene, 
-                System.IO.Path.GetDirectoryName(m_document.PathName), m_exportOptions.UseRenderAppearance);
+                System.IO.Path.GetDirectoryName(CurrentDocument.PathName), m_exportOptions.UseRenderAppearance);
             }
             
           
@@ -435,13 +435,13 @@ namespace ExporterModelo
             }
 
             // An element that has this parameter is treated as a link host. Its id is pushed as
-            // the current link element id, and the skip flag is saved so that the matching end
-            // handler can restore both.
+            // the current link element id, and its own skip flag (false unless it is reused) is
+            // kept so that the matching end handler can restore both after the link's elements.
             Parameter link = element.get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM);
             if (link != null)
             {
 
-                CurrentLinkElementsSkipped.Push(m_isElementSkipped);
+                CurrentLinkElementsSkipped.Push(false);
                 m_linkEmentIds.Push(id);
                 
                 if (instance != null)
@@ -459,8 +459,8 @@ namespace ExporterModelo
                 m_isElementSkipped = true;
                 m_instanceStack.Push(instance);
                 instance.addView(m_currentMyView, link == null);
-                // For a link host, the saved skip flag is replaced with true. The end handler then
-                // restores the state that was current before this element, not a stale one.
+                // For a link host, the kept skip flag is replaced with true, so the end handler
+                // treats the host as reused.
                 if (link != null)
                 {
                     CurrentLinkElementsSkipped.Pop();
@@ -880,6 +880,7 @@ namespace ExporterModelo
                 m_documentStack.Push(new DocumentData(node.GetDocument(), null, id.IntegerValue));
           
                 m_instanceStack.Push(instance);
+                instance.addView(m_currentMyView, true);
                
                 return RenderNodeAction.Skip;
             }

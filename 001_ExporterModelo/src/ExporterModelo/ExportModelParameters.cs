@@ -75,8 +75,7 @@ namespace ExporterModelo
 
                     // Clamps extreme values so they always print as ±1E37 rather than as infinity
                     // or a long digit string. Within range, the value is rounded to two decimals,
-                    // for example 3.14159 becomes "3.14". The format follows the current culture's
-                    // decimal separator.
+                    // for example 3.14159 becomes "3.14", always with a decimal point.
                     if (dbl > 1.0E37)
                     {
                         s += "1E37";
@@ -87,7 +86,7 @@ namespace ExporterModelo
                     }
                     else
                     {
-                        s += dbl.ToString("0.##");
+                        s += dbl.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
                     }
                     break;
 
@@ -109,10 +108,11 @@ namespace ExporterModelo
                     break;
 
                 case Autodesk.Revit.DB.StorageType.String:
-                    // Backslashes are escaped before quotes so that the backslashes added for
-                    // quotes are not doubled again. Apostrophes and line breaks become spaces.
+                    // Backslashes are escaped for both string layers before quotes, so that the
+                    // backslashes added for quotes are not doubled again. Apostrophes and line
+                    // breaks become spaces.
                     string param_val = (_parameter.AsString() ?? "")
-                            .Replace("\\", "\\\\")
+                            .Replace("\\", "\\\\\\\\")
                             .Replace("\"", "\\\\\\\"")
                             .Replace('\'', ' ')
                             .Replace('\r', ' ')

@@ -22,8 +22,8 @@ namespace ExporterModelo
             {
                 writeInstanceBegin(s, rootInstance, depth);
 
-                // The root has no element of its own, so nodes directly under it would have no
-                // element instance to attach to.
+                // The root has no element of its own, so nodes directly under it are written but
+                // attached to no element.
                 writeInstanceBody(s, rootInstance, null, depth);
 
                 writeInstanceEnd(s, rootInstance, depth);
@@ -118,8 +118,11 @@ namespace ExporterModelo
                 str.Append("<n id=\"" + nodeIndex.ToString() + "\" />");
                 s.Write(str.ToString());
                 str.Clear();
-                myScene.nodes[nodeIndex].elementId = elementInstance.id;
-                elementInstance.sceneNodes.Add(nodeIndex);
+                if (elementInstance != null)
+                {
+                    myScene.nodes[nodeIndex].elementId = elementInstance.id;
+                    elementInstance.sceneNodes.Add(nodeIndex);
+                }
                 nodeIndex++;
             }
             depth++;

@@ -24,8 +24,11 @@ namespace ExporterModelo
                 Autodesk.Revit.DB.CategorySet categories = new Autodesk.Revit.DB.CategorySet();
                 string cat_name = parameters.category;
                 Autodesk.Revit.DB.Category myCategory = revitDoc.Settings.Categories.get_Item(cat_name);
-                // get_Item returns null for an unknown category name, and inserting that null
-                // leads to a binding failure later on.
+                // get_Item returns null for an unknown category name.
+                if (null == myCategory)
+                {
+                    throw new Exception("Can not find category " + cat_name);
+                }
                 categories.Insert(myCategory);
 
                 // create an instance kind of parameter binding for the category set with the parameter
@@ -80,16 +83,15 @@ namespace ExporterModelo
                 // bind new parameter to category set
                 Autodesk.Revit.DB.Transaction t = new Autodesk.Revit.DB.Transaction(revitDoc, "addSharedParameter");
                 t.Start();
-                // Insert returns false when the definition is already bound. The document is saved
-                // before that result is checked, so a failed bind still saves the committed
-                // transaction.
+                // Insert returns false when the definition is already bound. The result is checked
+                // before the document is saved, so a failed bind is not saved.
                 bool done = revitDoc.ParameterBindings.Insert(myDefinition, binding, prmGroup);
                 t.Commit();
-                revitDoc.Save();
                 if (!done)
                 {
                     throw new Exception("Failed to bind definition to category");
                 }
+                revitDoc.Save();
 
             }
             catch (Exception e)

@@ -61,7 +61,7 @@ namespace ExporterModelo
                     // "Walls".
                     if (bimInfo.category.StartsWith("OST_")) bimInfo.category = bimInfo.category.Substring(4);
                 }
-                else bimInfo.category = category;
+                else bimInfo.category = category.Replace("\"", "\\\"");
             }
 
             // Without a type element the function stays STRUCTURE and the category switch is
