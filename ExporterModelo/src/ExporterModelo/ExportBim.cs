@@ -102,7 +102,6 @@ namespace ExporterModelo
         public const int ELEMENT = 0;
         public const int INSTANCE = 1;
         public const int LINK = 2;
-        public enum Type { ROOT = MyInstance.ROOT, ELEMENT = MyInstance.ELEMENT, FAMILYINSTANCE = MyInstance.INSTANCE, LINK = MyInstance.LINK };
 
         public MyInstance(long id, BRINOFEN.mxLayer layer, Transform transform, int type)
         {
@@ -221,7 +220,7 @@ namespace ExporterModelo
             // Only element-type instances with parameters and at least one scene node are
             // exported. bimInfo must not be null for such instances, and bimInfo.fileName must be
             // a key in bimDoc, or the lookup throws.
-            if (instance.type == 0 && instance.bimInfo.parameters.Count>0 && instance.sceneNodes.Count>0)
+            if (instance.type == MyInstance.ELEMENT && instance.bimInfo.parameters.Count>0 && instance.sceneNodes.Count>0)
             {
                 //修改json文件生成的问题，为了做资源合并，允许Level为Null
                 instance.bimInfo.level = instance.bimInfo.level == ""? "Untitled": instance.bimInfo.level;

@@ -176,7 +176,7 @@ namespace ExporterModelo
             m_instances = new Dictionary<IntanceUniqueKey, MyInstance>();
             m_instanceStack = new Stack<MyInstance>();
 
-            m_rootInstance = new MyInstance(-1, null, Transform.Identity, -1);
+            m_rootInstance = new MyInstance(-1, null, Transform.Identity, MyInstance.ROOT);
             m_instanceStack.Push(m_rootInstance);
 
             if (options.ExportMX3)
@@ -334,7 +334,7 @@ namespace ExporterModelo
             // The instance key packs the link element id and the symbol id into one long as link *
             // 1000000 + symbol, so symbol 42 inside link element 7 gives 7000042. The packing
             // stays unambiguous only while symbol ids stay below 1000000.
-            MyInstance cur = new MyInstance(CurrentLinkElementId * 1000000L + (long)id.IntegerValue, CurrentInstance.layer, CurrentTransform, (int)MyInstance.Type.FAMILYINSTANCE);
+            MyInstance cur = new MyInstance(CurrentLinkElementId * 1000000L + (long)id.IntegerValue, CurrentInstance.layer, CurrentTransform, MyInstance.INSTANCE);
             m_instanceStack.Push(cur);
             return RenderNodeAction.Proceed;
         }
@@ -526,7 +526,7 @@ namespace ExporterModelo
 
             key = CurrentLinkElementId;
             key = key * 1000000 + elementId.IntegerValue;
-            instance = new MyInstance(key, layer, CurrentTransform, (int)MyInstance.Type.ELEMENT);
+            instance = new MyInstance(key, layer, CurrentTransform, MyInstance.ELEMENT);
             instance.isSectioned = sectioned;
             instance.addView(m_currentMyView, false);
           
@@ -839,7 +839,7 @@ namespace ExporterModelo
                 // Children inherit the function value. Element children replace it with their own
                 // BIM function, which requires bimInfo to be set on every element instance reached
                 // here.
-                if (inst.type == (int)MyInstance.Type.ELEMENT)
+                if (inst.type == MyInstance.ELEMENT)
                 {
                     function = inst.bimInfo.function;
                 }
@@ -886,7 +886,7 @@ namespace ExporterModelo
             }
             key = CurrentLinkElementId;
             key = key * 1000000 + id.IntegerValue;
-            instance = new MyInstance(key, CurrentInstance.layer, tr, (int)MyInstance.Type.LINK);
+            instance = new MyInstance(key, CurrentInstance.layer, tr, MyInstance.LINK);
 
            
             instance.addView(m_currentMyView, false);

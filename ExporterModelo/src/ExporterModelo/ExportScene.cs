@@ -41,28 +41,28 @@ namespace ExporterModelo
             }
             switch (instance.type)
             {
-                // Type -1 is the root, 0 an element, 1 an instance, 2 an l tag; other types write
-                // nothing.
-                case -1:
+                // The root, an element, an instance and a link each write their tag; other types
+                // write nothing.
+                case MyInstance.ROOT:
                     {
                         str.Append("<root>\n");
                         s.Write(str.ToString());
                         break;
                     }
-                case 0:
+                case MyInstance.ELEMENT:
                     {
                         str.Append("<e name=\"" + instance.id + "\">");
                         s.Write(str.ToString());
                         break;
                     }
-                case 1:
+                case MyInstance.INSTANCE:
                     {
                         str.Clear();
                         str.Append("<i name=\"" + instance.id + "\">");
                         s.Write(str.ToString());
                         break;
                     }
-                case 2:
+                case MyInstance.LINK:
                     {
                         str.Append("<l name=\"" + instance.id + "\">\n");
                         s.Write(str.ToString());
@@ -80,7 +80,7 @@ namespace ExporterModelo
             }
             switch (instance.type)
             {
-                case -1:
+                case MyInstance.ROOT:
                     {
                         str.Append("</root>\n");
                         s.Write(str.ToString());
@@ -88,17 +88,17 @@ namespace ExporterModelo
                     }
                 // Element and instance end tags are written without the depth indent, so they
                 // close on the same line as their nodes.
-                case 0:
+                case MyInstance.ELEMENT:
                     {
                         s.Write("</e>\n");
                         break;
                     }
-                case 1:
+                case MyInstance.INSTANCE:
                     {
                         s.Write("</i>");
                         break;
                     }
-                case 2:
+                case MyInstance.LINK:
                     {
                         str.Append("</l>\n");
                         s.Write(str.ToString());
@@ -128,9 +128,9 @@ namespace ExporterModelo
             depth++;
             foreach (MyInstance childInstance in instance.instances)
             {
-                // A type 0 child becomes the owning element for its whole subtree; its siblings
-                // that follow also keep it until another type 0 child appears.
-                if(childInstance.type == 0)
+                // An element child becomes the owning element for its whole subtree; its siblings
+                // that follow also keep it until another element child appears.
+                if(childInstance.type == MyInstance.ELEMENT)
                 {
                     elementInstance = childInstance;
                 }

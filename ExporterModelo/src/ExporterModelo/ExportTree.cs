@@ -56,7 +56,7 @@ namespace ExporterModelo
       // counts; nested families carry only the node count; links carry both counts.
       switch (instance.type)
       {
-        case MyInstance_Type.Element:
+        case MyInstance.ELEMENT:
           tempStrBuilder.Append(" family='").Append(instance.bimInfo.family).Append("'");
           tempStrBuilder.Append(" level='").Append(instance.bimInfo.level).Append("'");
           tempStrBuilder.Append(" function=").Append(instance.bimInfo.function.ToString());
@@ -64,11 +64,11 @@ namespace ExporterModelo
           tempStrBuilder.Append(" instances=").Append(instanceCount.ToString());
           break;
 
-        case MyInstance_Type.NestedFamily:
+        case MyInstance.INSTANCE:
           tempStrBuilder.Append(" nodes=").Append(nodeCount.ToString());
           break;
 
-        case MyInstance_Type.RevitFile:
+        case MyInstance.LINK:
           tempStrBuilder.Append(" nodes=").Append(nodeCount.ToString()).Append(" instances=").Append(instanceCount.ToString());
           break;
       }
@@ -86,22 +86,22 @@ namespace ExporterModelo
       var tempStr = new StringBuilder(256);
       switch (instance.type)
       {
-        case MyInstance_Type.RootInstance:
+        case MyInstance.ROOT:
           s.Write("<root>");
           break;
 
-        case MyInstance_Type.Element:
+        case MyInstance.ELEMENT:
           // instance.id is written unquoted, while family and level are wrapped in single quotes.
           tempStr.Append("<element id=").Append(instance.id).Append(tempStrBuilder);
           s.Write(tempStr.ToString());
           break;
 
-        case MyInstance_Type.NestedFamily:
+        case MyInstance.INSTANCE:
           tempStr.Append("<instance id=").Append(instance.id).Append(tempStrBuilder);
           s.Write(tempStr.ToString());
           break;
 
-        case MyInstance_Type.RevitFile:
+        case MyInstance.LINK:
           tempStr.Append("<link id=").Append(instance.id).Append(tempStrBuilder);
           s.Write(tempStr.ToString());
           break;
@@ -122,19 +122,19 @@ namespace ExporterModelo
 
       switch (instance.type)
       {
-        case MyInstance_Type.RootInstance:
+        case MyInstance.ROOT:
           s.Write("</root>\n");
           break;
 
-        case MyInstance_Type.Element:
+        case MyInstance.ELEMENT:
           s.Write("</element>\n");
           break;
 
-        case MyInstance_Type.NestedFamily:
+        case MyInstance.INSTANCE:
           s.Write("</instance>\n");
           break;
 
-        case MyInstance_Type.RevitFile:
+        case MyInstance.LINK:
           s.Write("</link>\n");
           break;
 
