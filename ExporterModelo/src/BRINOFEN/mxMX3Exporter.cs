@@ -390,12 +390,12 @@ namespace BRINOFEN
           w.Write((ushort)n.Layer);
           w.Write((UInt32)n.Mesh.pos);
           w.Write((UInt32)n.elementId);
-          UInt32 isBallon = 0;
+          UInt32 flags = 0;
           if ( n.HasTransform == false )
           {
             // Bit 30 marks nodes without a transform. Bit 29 marks opaque nodes, and the top 7
             // bits hold Function.
-            isBallon |= (1 << 30);
+            flags |= (1 << 30);
           }
 
           Boolean isOpaque = true;
@@ -407,11 +407,11 @@ namespace BRINOFEN
 
           if ( isOpaque == true )
           {
-            isBallon |= (1 << 29);
+            flags |= (1 << 29);
           }
 
-          isBallon |= (UInt32)( n.Function << (32 - 7) );
-          w.Write(isBallon);
+          flags |= (UInt32)( n.Function << (32 - 7) );
+          w.Write(flags);
 
           n.computeBBox();
           float[] bbox = n.BBox;

@@ -553,7 +553,7 @@ namespace BRINOFEN {
         /// Nodes whose mesh is shared fold this into their transform; others have their vertex
         /// positions rewritten. Views receive the same centre and scale so they stay aligned.
         /// </summary>
-        private void centeralizeScene() {
+        private void centralizeScene() {
             bbox[0] = bbox[1] = bbox[2] = float.MaxValue;
             bbox[3] = bbox[4] = bbox[5] = float.MinValue;
 
@@ -620,7 +620,7 @@ namespace BRINOFEN {
             }
 
             foreach (mxView view in views) {
-                view.centeralize(center, scale);
+                view.centralize(center, scale);
             }
         }
 

@@ -36,7 +36,7 @@ namespace BRINOFEN
         \param center    Translate vector
         \param invScale  Scale value
         */
-        public void centeralize(float[] center, float invScale)
+        public void centralize(float[] center, float invScale)
         {
             // Eye is moved into the same centered, scaled space as the geometry; e.g. eye 15 with
             // center 5 and invScale 0.1 becomes 1.

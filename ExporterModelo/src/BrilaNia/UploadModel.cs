@@ -19,7 +19,7 @@ namespace BrilaNia {
 
 	[DataContract]
 	public class UploadModelData {
-		[DataMember]//raw ffrom the JSON response
+		[DataMember]//raw from the JSON response
 		public UploadModel uploadModel { get; set; }
 	}//class
 
@@ -28,7 +28,7 @@ namespace BrilaNia {
 	/// </summary>
 	[DataContract]
 	public class UploadSessionMX3 {
-		[DataMember]//raw ffrom the JSON response
+		[DataMember]//raw from the JSON response
 		public UploadModelData data { get; set; }
     }//class
 }//namespace

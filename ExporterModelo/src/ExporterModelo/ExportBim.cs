@@ -12,21 +12,21 @@ namespace ExporterModelo
 
 
     //Describes a BIM instance
-    public class IntanceUniqueKey : IEquatable<IntanceUniqueKey>
+    public class InstanceUniqueKey : IEquatable<InstanceUniqueKey>
     {
         int m_linkId = 0;
         public long m_elementId = 0;
         int m_nodeCount = 0;
         HashSet<long> m_materialIds = new HashSet<long>();
 
-        public IntanceUniqueKey(int linkId, long elementId, int nodeCount)
+        public InstanceUniqueKey(int linkId, long elementId, int nodeCount)
         {
             m_linkId = linkId;
             m_elementId = elementId;
             m_nodeCount = nodeCount;
         }
 
-        public void AddMaterilId(long id)
+        public void AddMaterialId(long id)
         {
             if (!m_materialIds.Contains(id))
             {
@@ -60,7 +60,7 @@ namespace ExporterModelo
         /// other is in this key. Extra materials on this side are not checked, so a key with
         /// materials {1,2} equals one with {1}.
         /// </summary>
-        public bool Equals(IntanceUniqueKey other)
+        public bool Equals(InstanceUniqueKey other)
         {
             if ((m_linkId != other.m_linkId)
                 || (m_elementId != other.m_elementId)

@@ -27,7 +27,7 @@ namespace ExporterModelo
 
         private int CurrentLinkElementId
         {
-            get { return m_linkEmentIds.Peek(); }
+            get { return m_linkElementIds.Peek(); }
         }
 
         private Document MainDocument
@@ -88,7 +88,7 @@ namespace ExporterModelo
          
         private Stack<DocumentData> m_documentStack;
 
-        private Stack<int> m_linkEmentIds;
+        private Stack<int> m_linkElementIds;
         private HashSet<string> m_files;
 
         private string m_outputFilepath;
@@ -97,7 +97,7 @@ namespace ExporterModelo
         private Stack<Transform> m_transformStack;
 
 
-        Dictionary<IntanceUniqueKey, MyInstance> m_instances;
+        Dictionary<InstanceUniqueKey, MyInstance> m_instances;
         Stack<MyInstance> m_instanceStack;
 
         private MyInstance m_rootInstance;
@@ -136,8 +136,8 @@ namespace ExporterModelo
             // The main document starts the stack with link id 0 and no sectioned set. The matching
             // link element id 0 means its packed keys equal the bare element ids.
             m_documentStack.Push(new DocumentData(doc1, null,0));
-            m_linkEmentIds = new Stack<int>();
-            m_linkEmentIds.Push(0);
+            m_linkElementIds = new Stack<int>();
+            m_linkElementIds.Push(0);
 
             m_document = doc1;            
 
@@ -173,7 +173,7 @@ namespace ExporterModelo
 
             m_scene.materials.Add(m_defaultLineMaterial);
 
-            m_instances = new Dictionary<IntanceUniqueKey, MyInstance>();
+            m_instances = new Dictionary<InstanceUniqueKey, MyInstance>();
             m_instanceStack = new Stack<MyInstance>();
 
             m_rootInstance = new MyInstance(-1, null, Transform.Identity, MyInstance.ROOT);
@@ -361,10 +361,10 @@ namespace ExporterModelo
             // node's material id. Two placements share geometry only if all of these match. The
             // count of -1 here is distinct from the -1 used for element keys and the -2 used for
             // link keys, because a real node count is never negative.
-            IntanceUniqueKey key = new IntanceUniqueKey(CurrentLinkId, instanceId, CurrentInstance.nodes.Count);
+            InstanceUniqueKey key = new InstanceUniqueKey(CurrentLinkId, instanceId, CurrentInstance.nodes.Count);
             foreach (var tuple in CurrentInstance.nodes)
             {
-                key.AddMaterilId(tuple.Item1.id);
+                key.AddMaterialId(tuple.Item1.id);
             }
 
             MyInstance outerInstance = null;
@@ -429,7 +429,7 @@ namespace ExporterModelo
             // An element is reused only when it was cached earlier with key count -1 and it is not
             // cut by the section box. A sectioned element is always rebuilt, because its cut
             // geometry differs per view.
-            if (sectioned || !m_instances.TryGetValue(new IntanceUniqueKey(CurrentLinkId, key, -1), out instance))
+            if (sectioned || !m_instances.TryGetValue(new InstanceUniqueKey(CurrentLinkId, key, -1), out instance))
             {
                 instance = null;
             }
@@ -442,7 +442,7 @@ namespace ExporterModelo
             {
 
                 CurrentLinkElementsSkipped.Push(false);
-                m_linkEmentIds.Push(id);
+                m_linkElementIds.Push(id);
                 
                 if (instance != null)
                 {
@@ -555,12 +555,12 @@ namespace ExporterModelo
             {
                 if (m_isElementSkipped) 
                 { 
-                    m_linkEmentIds.Pop();
+                    m_linkElementIds.Pop();
                     m_isElementSkipped = CurrentLinkElementsSkipped.Pop();
                 }
                 else 
                 { 
-                    m_linkEmentIds.Pop();
+                    m_linkElementIds.Pop();
                     m_isElementSkipped = CurrentLinkElementsSkipped.Pop(); 
                 }
             }
@@ -624,7 +624,7 @@ namespace ExporterModelo
                     // The cache uses Add, not an indexer, so a second end handler for the same key
                     // throws. The begin handler's cache lookup prevents this for unsectioned
                     // elements.
-                    m_instances.Add(new IntanceUniqueKey(CurrentLinkId, key, -1), tmpInstance);
+                    m_instances.Add(new InstanceUniqueKey(CurrentLinkId, key, -1), tmpInstance);
                 }
             }
         }
@@ -866,7 +866,7 @@ namespace ExporterModelo
             key = key * 1000000 + id.IntegerValue;
             // Links are cached with a count of -2, but lookup uses the symbol id as the link id
             // while storage uses CurrentLinkId.
-            if (!m_instances.TryGetValue(new IntanceUniqueKey(id.IntegerValue, key, -2), out instance))
+            if (!m_instances.TryGetValue(new InstanceUniqueKey(id.IntegerValue, key, -2), out instance))
             {
                 instance = null;
             }
@@ -970,7 +970,7 @@ namespace ExporterModelo
 
                     long key = CurrentLinkElementId;
                     key = key * 1000000 + node.GetSymbolId().IntegerValue;
-                    m_instances.Add(new IntanceUniqueKey(CurrentLinkId, key, -2), tmpInstance);
+                    m_instances.Add(new InstanceUniqueKey(CurrentLinkId, key, -2), tmpInstance);
                 }
             }
 

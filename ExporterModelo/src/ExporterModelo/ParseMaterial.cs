@@ -456,7 +456,7 @@ namespace ExporterModelo
         }
 
         /// <summary>
-        /// Returns the source-name of the diffuse itom in the asset,
+        /// Returns the source-name of the diffuse item in the asset,
         /// and if available also the transparency.
         /// </summary>
         /// <param name="theAsset">asset of the material</param>
@@ -520,7 +520,7 @@ namespace ExporterModelo
 
                 float[] con = new float[3];
                 nodeIter = xNav.Select("/implementation/bindings[@target='previewcolor']/*[@destination='color']");
-                bool bDifuse = evaluateRenderProperty(xNav, nodeIter, theAsset, constants, "color", con, ref diffuseSource);
+                bool bDiffuse = evaluateRenderProperty(xNav, nodeIter, theAsset, constants, "color", con, ref diffuseSource);
                 // The diffuse channels are clamped to the 0 to 1 range. The alpha result is not
                 // clamped.
                 diffuse[0] = Math.Min( Math.Max(con[0], 0.0f), 1.0f);
@@ -531,7 +531,7 @@ namespace ExporterModelo
                 bool bTransparency = evaluateRenderProperty(xNav, nodeIter, theAsset, constants, "alpha", con, ref transparentSource);
                 transparent = con[0];
 
-                if (bDifuse & bTransparency) return true;
+                if (bDiffuse & bTransparency) return true;
             }
             catch (Exception) 
             {

@@ -176,18 +176,18 @@ namespace ExporterModelo
                 // Each triangle is written twice, the second time with its last two indices
                 // swapped so it faces the other way. For example, 0,1,2 becomes 0,1,2,0,2,1.
                 // Triangle i/3 is written starting at output position i*2.
-                uint[] newIndcies = new uint[theMesh.numIndices * 2];
+                uint[] newIndices = new uint[theMesh.numIndices * 2];
                 for( int i = 0; i < theMesh.numIndices; i += 3 )
                 {
-                    newIndcies[i*2] = theMesh.indices[i];
-                    newIndcies[i*2+1] = theMesh.indices[i+1];
-                    newIndcies[i*2+2] = theMesh.indices[i+2];
+                    newIndices[i*2] = theMesh.indices[i];
+                    newIndices[i*2+1] = theMesh.indices[i+1];
+                    newIndices[i*2+2] = theMesh.indices[i+2];
 
-                    newIndcies[i*2+3] = theMesh.indices[i];
-                    newIndcies[i*2+4] = theMesh.indices[i+2];
-                    newIndcies[i*2+5] = theMesh.indices[i+1];
+                    newIndices[i*2+3] = theMesh.indices[i];
+                    newIndices[i*2+4] = theMesh.indices[i+2];
+                    newIndices[i*2+5] = theMesh.indices[i+1];
                 }
-                theMesh.indices = newIndcies;
+                theMesh.indices = newIndices;
                 theMesh.numIndices *= 2;
             }
 
