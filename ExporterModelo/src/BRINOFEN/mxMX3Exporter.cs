@@ -329,12 +329,12 @@ namespace BRINOFEN
           // This precomputes the total vertex byte size so index offsets start after all vertex
           // data. Formats with normals subtract 8 bytes per vertex because normals shrink from 12
           // bytes to 4.
-          UInt32 ad = m.vertexFormat.stride * m.numVertices;
+          UInt32 vertexLength = m.vertexFormat.stride * m.numVertices;
           if ( m.vertexFormat.hasNormal )
           {
-            ad = (m.vertexFormat.stride - 8) * m.numVertices;
+            vertexLength = (m.vertexFormat.stride - 8) * m.numVertices;
           }
-          binOffsetMesh0 += ad;
+          binOffsetMesh0 += vertexLength;
         }
 
         // Reposition the layers inside their nodes so the nodes can use their
@@ -676,7 +676,7 @@ namespace BRINOFEN
       // Uses only the first view and throws if views is empty. The "at" point lies distance units
       // along the view direction from the eye.
       mxView view = scene.views[0];
-      double[] eye = new double[3] {view.eye[0] + view.viewDirection[0] * view.distance,
+      double[] at = new double[3] {view.eye[0] + view.viewDirection[0] * view.distance,
                 view.eye[1] + view.viewDirection[1] * view.distance,
                 view.eye[2] + view.viewDirection[2] * view.distance };
       // phi is the elevation and theta the azimuth of the reversed view direction, both in
@@ -688,7 +688,7 @@ namespace BRINOFEN
         (view.isPerspective ?
           "  \"fov\":" + view.fov.ToString("F2", this.ci) + ",\n" :
           "  \"height\":" + view.height.ToString("F2", this.ci) + ",\n") +
-        "  \"at\": [" + eye[0].ToString("F2", this.ci) + "," + eye[1].ToString("F2", this.ci) + "," + eye[2].ToString("F2", this.ci) + "],\n" +
+        "  \"at\": [" + at[0].ToString("F2", this.ci) + "," + at[1].ToString("F2", this.ci) + "," + at[2].ToString("F2", this.ci) + "],\n" +
         "  \"distance\":" + view.distance.ToString("F2", this.ci) + ",\n" +
         "  \"phi\":" + phi.ToString("F5", this.ci) + ",\n" +
         "  \"theta\":" + theta.ToString("F5", this.ci) + "\n" +

@@ -517,13 +517,13 @@ namespace BRINOFEN {
         }
 
         private void splitLargeMeshes() {
-            List<mxNode> largeMeshMarks = new List<mxNode>();
+            List<mxNode> smallMeshNodes = new List<mxNode>();
 
             int nodeCount = nodes.Count;
             for (int nodeId = 0; nodeId < nodeCount; nodeId++) {
                 if (nodes[nodeId].Mesh.numVertices <= 65535) {
                     // small meshes are kept as they are
-                    largeMeshMarks.Add(nodes[nodeId]);
+                    smallMeshNodes.Add(nodes[nodeId]);
                     continue;
                 }
 
@@ -537,14 +537,14 @@ namespace BRINOFEN {
                     node.setMesh(mesh);
                     // Split parts keep the original node's material and transform.
                     node.setTransform(nodes[nodeId].Transform);
-                    largeMeshMarks.Add(node);
+                    smallMeshNodes.Add(node);
                 }
             }
 
             // Replace the old nodes
-            if (nodes.Count != largeMeshMarks.Count) {
+            if (nodes.Count != smallMeshNodes.Count) {
                 nodes.Clear();
-                nodes = largeMeshMarks;
+                nodes = smallMeshNodes;
             }
         }
 

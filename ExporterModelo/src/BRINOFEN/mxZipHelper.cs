@@ -23,13 +23,13 @@ namespace BRINOFEN {
                     using (FileStream sReader = File.Open(inFiles[j], FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
                         // The whole file is read into memory; a single Read call is assumed to
                         // fill the buffer.
-                        byte[] array = new byte[sReader.Length]; //one step approach.
-                        sReader.Read(array, 0, array.Length);
+                        byte[] content = new byte[sReader.Length]; //one step approach.
+                        sReader.Read(content, 0, content.Length);
                         // Entries use only the file name, so inputs with the same name in
                         // different folders would produce duplicate entries.
                         ZipEntry zipEntry = new ZipEntry(new FileInfo(inFiles[j]).Name);
                         zip.PutNextEntry(zipEntry);
-                        zip.Write(array, 0, array.Length);
+                        zip.Write(content, 0, content.Length);
                         sReader.Close();
                     }
                 }
@@ -47,11 +47,11 @@ namespace BRINOFEN {
             using (ZipOutputStream zip = new ZipOutputStream(File.Create(outZipFile))) {
                 zip.UseZip64 = UseZip64.Off;
                 using (FileStream sReader = File.Open(inFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
-                    byte[] array = new byte[sReader.Length]; //one step approach.
-                    sReader.Read(array, 0, array.Length);
+                    byte[] content = new byte[sReader.Length]; //one step approach.
+                    sReader.Read(content, 0, content.Length);
                     ZipEntry zipEntry = new ZipEntry(new FileInfo(inFile).Name);
                     zip.PutNextEntry(zipEntry);
-                    zip.Write(array, 0, array.Length);
+                    zip.Write(content, 0, content.Length);
                     sReader.Close();
                 }
                 zip.Finish();
@@ -78,9 +78,9 @@ namespace BRINOFEN {
                     else {
                         filename = filepath;
                     }
-                    var readmeEntry = archive.CreateEntry(filename);
+                    var entry = archive.CreateEntry(filename);
                     using (FileStream sReader = File.Open(filepath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                    using (Stream entryStream = readmeEntry.Open()) {
+                    using (Stream entryStream = entry.Open()) {
                         sReader.CopyTo(entryStream);
                     }
                 }
@@ -98,9 +98,9 @@ namespace BRINOFEN {
                 else {
                     filename = filepath;
                 }
-                var readmeEntry = archive.CreateEntry(filename);
+                var entry = archive.CreateEntry(filename);
                 using (FileStream sReader = File.Open(filepath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                using (Stream entryStream = readmeEntry.Open()) {
+                using (Stream entryStream = entry.Open()) {
                     sReader.CopyTo(entryStream);
                 }
             }

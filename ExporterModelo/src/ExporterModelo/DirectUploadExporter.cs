@@ -57,23 +57,23 @@ namespace ExporterModelo
             }
 
             // Every printable, non-template 3D view in the document is collected, and their ids
-            // are handed to the context in the list named hiddenElements.
+            // are handed to the context as the views to export.
             var views = new FilteredElementCollector(document)
                 .OfClass(typeof(View3D))
                 .Cast<View3D>()
                 .Where(v => v.CanBePrinted && v.IsTemplate == false)
                 .ToList();
 
-            List<ElementId> hiddenElements = new List<ElementId>();
+            List<ElementId> exportViews = new List<ElementId>();
 
             foreach (var item in views) {
-                hiddenElements.Add(item.Id);
+                exportViews.Add(item.Id);
             }
 
             context = new ExportContext(
                 document,
                 options,
-                hiddenElements,
+                exportViews,
                 view.Id,
                 outputFilePath
                 , false);

@@ -175,27 +175,27 @@ namespace ExporterModelo
                 int i = 0;
                 foreach (KeyValuePair< string, BRINOFEN.mxDocument> item in bimDoc)
                 {
-                    BRINOFEN.mxDocument t = item.Value;
+                    BRINOFEN.mxDocument document = item.Value;
                     // file-level write start
-                    s.Write(" \"" + t.fileName + "\": {\n");
+                    s.Write(" \"" + document.fileName + "\": {\n");
 
                     // elements
-                    writeElements(s, t.elements);
+                    writeElements(s, document.elements);
 
                     // families
-                    writeFamily( s, t.families);
+                    writeFamily( s, document.families);
 
                     // levels
-                    writeLevel( s, t.levels);
+                    writeLevel( s, document.levels);
 
                     // rooms
-                    writeRoom( s, t.rooms);
+                    writeRoom( s, document.rooms);
 
                     // units
-                    writeUnit( s,t.units);
+                    writeUnit( s,document.units);
 
                     // links files
-                    writeLinks( s, t,fileNames);
+                    writeLinks( s, document,fileNames);
 
                     // file-level write end
                     if(i == bimDoc.Count-1){
@@ -385,29 +385,29 @@ namespace ExporterModelo
             s.Write("  \"rooms\": {\n");
             for ( int i = 0; i < rooms.Count; i++) 
             {
-                BRINOFEN.mxRoom instance = rooms[i];
+                BRINOFEN.mxRoom room = rooms[i];
                 // Line breaks are taken out of the room name before it is used as a JSON key,
                 // since a raw newline is not allowed inside a JSON string.
-                instance.Name = instance.Name.Replace("\r\n", " ");
-                instance.Name = instance.Name.Replace("\n", string.Empty);
-                sb.Append("   \"").Append(instance.Name.Replace("\"", "\\\"").Replace("\t", " ")).Append("\": {\n");
-                sb.Append("    \"number\":\"").Append(instance.Number.ToString().Replace("\r\n", " ").Replace("\n", " ").Replace("\"", "\\\"").Replace("\t", " ")).Append("\",\n");
+                room.Name = room.Name.Replace("\r\n", " ");
+                room.Name = room.Name.Replace("\n", string.Empty);
+                sb.Append("   \"").Append(room.Name.Replace("\"", "\\\"").Replace("\t", " ")).Append("\": {\n");
+                sb.Append("    \"number\":\"").Append(room.Number.ToString().Replace("\r\n", " ").Replace("\n", " ").Replace("\"", "\\\"").Replace("\t", " ")).Append("\",\n");
                 sb.Append("    \"bbox\": [");
                 // Each number uses three decimals with a decimal point, whatever the culture, and
                 // any comma is removed so that it cannot break the array. For example 1234.5 is
                 // written as 1234.500.
-                sb.Append(instance.BBox[0].ToString("F3", CultureInfo.InvariantCulture).Replace(",","")).Append(",");
-                sb.Append(instance.BBox[1].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",");
-                sb.Append(instance.BBox[2].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",");
-                sb.Append(instance.BBox[3].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",");
-                sb.Append(instance.BBox[4].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",");
-                sb.Append(instance.BBox[5].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append("],\n");
+                sb.Append(room.BBox[0].ToString("F3", CultureInfo.InvariantCulture).Replace(",","")).Append(",");
+                sb.Append(room.BBox[1].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",");
+                sb.Append(room.BBox[2].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",");
+                sb.Append(room.BBox[3].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",");
+                sb.Append(room.BBox[4].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",");
+                sb.Append(room.BBox[5].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append("],\n");
                 sb.Append("    \"area\":");
-                sb.Append(instance.Area.ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",\n");
+                sb.Append(room.Area.ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",\n");
                 sb.Append("    \"position\": [");
-                sb.Append(instance.Location[0].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",");
-                sb.Append(instance.Location[1].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",");
-                sb.Append(instance.Location[2].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append("]\n   }");
+                sb.Append(room.Location[0].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",");
+                sb.Append(room.Location[1].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append(",");
+                sb.Append(room.Location[2].ToString("F3", CultureInfo.InvariantCulture).Replace(",", "")).Append("]\n   }");
                 s.Write(sb.ToString());
                 sb.Clear();
                 if (i != rooms.Count - 1) 

@@ -101,7 +101,7 @@ namespace ExporterModelo
         Stack<MyInstance> m_instanceStack;
 
         private MyInstance m_rootInstance;
-        static Regex r0 = new Regex(@"Mass \d+");
+        static Regex massNamePattern = new Regex(@"Mass \d+");
 
         mxView m_currentMyView;
         mxMaterial m_currentMaterial;
@@ -294,15 +294,15 @@ namespace ExporterModelo
                 XYZ v1 = edgeVertices[j];
                 XYZ v2 = edgeVertices[j + 1];
 
-                int kk = j / 2;
+                int segment = j / 2;
 
-                mesh.vertices[kk * 6] = (float)v1.X;
-                mesh.vertices[kk * 6 + 1] = (float)v1.Y;
-                mesh.vertices[kk * 6 + 2] = (float)v1.Z;
+                mesh.vertices[segment * 6] = (float)v1.X;
+                mesh.vertices[segment * 6 + 1] = (float)v1.Y;
+                mesh.vertices[segment * 6 + 2] = (float)v1.Z;
 
-                mesh.vertices[kk * 6 + 3] = (float)v2.X;
-                mesh.vertices[kk * 6 + 4] = (float)v2.Y;
-                mesh.vertices[kk * 6 + 5] = (float)v2.Z;
+                mesh.vertices[segment * 6 + 3] = (float)v2.X;
+                mesh.vertices[segment * 6 + 4] = (float)v2.Y;
+                mesh.vertices[segment * 6 + 5] = (float)v2.Z;
 
             }
             for (int j = 0; j < edgeVertices.Count; ++j)
@@ -567,11 +567,11 @@ namespace ExporterModelo
 
             // The end handler pops the element's instance and passes any sectioned flag up to the
             // parent, so ancestors containing cut geometry are never cached.
-            MyInstance tmpInstance = CurrentInstance;
+            MyInstance instance = CurrentInstance;
             m_instanceStack.Pop();
-            CurrentInstance.isSectioned |= tmpInstance.isSectioned;
+            CurrentInstance.isSectioned |= instance.isSectioned;
 
-            if (tmpInstance.nodes.Count == 0 && tmpInstance.instances.Count == 0)
+            if (instance.nodes.Count == 0 && instance.instances.Count == 0)
             {
                 if (m_instanceStack.Count > 0)
                 {
@@ -592,18 +592,18 @@ namespace ExporterModelo
                 if (m_exportOptions.ExportLines) 
                 { 
 
-                    Parameter paramCurveType = element.get_Parameter(BuiltInParameter.ELEM_CATEGORY_PARAM);
-                    if (paramCurveType != null)
+                    Parameter categoryParameter = element.get_Parameter(BuiltInParameter.ELEM_CATEGORY_PARAM);
+                    if (categoryParameter != null)
                     {
-                        int curveType = paramCurveType.AsElementId().IntegerValue;
-                        if (curveType == (int)BuiltInCategory.OST_Entourage ||
-                            curveType == (int)BuiltInCategory.OST_Planting)
+                        int category = categoryParameter.AsElementId().IntegerValue;
+                        if (category == (int)BuiltInCategory.OST_Entourage ||
+                            category == (int)BuiltInCategory.OST_Planting)
                         {
 
                             mxMesh curve = ParseRPCEdge.get(element.get_Geometry(m_options), m_scene);
                             if (curve != null)
                             {
-                                tmpInstance.nodes.Add(Tuple.Create(m_defaultLineMaterial, curve));
+                                instance.nodes.Add(Tuple.Create(m_defaultLineMaterial, curve));
 
                             }
                         }
@@ -613,18 +613,18 @@ namespace ExporterModelo
 
                     // The BIM data must be attached before caching, because clones and exported
                     // nodes read bimInfo.function from the cached instance.
-                    tmpInstance.bimInfo = ParseBim.get(element, CurrentDocument, CurrentLinkElementId, m_bimDoc);
-                mergeNodesInInstance(tmpInstance);
+                    instance.bimInfo = ParseBim.get(element, CurrentDocument, CurrentLinkElementId, m_bimDoc);
+                mergeNodesInInstance(instance);
 
 
-                if (!tmpInstance.isSectioned)
+                if (!instance.isSectioned)
                 {
                     long key = CurrentLinkElementId;
                     key = key * 1000000 + elementId.IntegerValue;
                     // The cache uses Add, not an indexer, so a second end handler for the same key
                     // throws. The begin handler's cache lookup prevents this for unsectioned
                     // elements.
-                    m_instances.Add(new InstanceUniqueKey(CurrentLinkId, key, -1), tmpInstance);
+                    m_instances.Add(new InstanceUniqueKey(CurrentLinkId, key, -1), instance);
                 }
             }
         }
@@ -794,14 +794,14 @@ namespace ExporterModelo
             }
 
             // The merged meshes replace the raw nodes, are appended to the scene, and are written
-            // immediately. firstTime is the index of the first mesh that this call added.
+            // immediately. firstIndex is the index of the first mesh that this call added.
             instance.nodes.Clear();
             instance.nodes = finalMesh;
 
             instance.nodes.ForEach(item => m_scene.meshes.Add(item.Item2));
-            int firstTime = m_scene.meshes.Count() - instance.nodes.Count();
+            int firstIndex = m_scene.meshes.Count() - instance.nodes.Count();
 
-            m_exporter.writeMeshes( m_scene.meshes.GetRange(firstTime, instance.nodes.Count()));
+            m_exporter.writeMeshes( m_scene.meshes.GetRange(firstIndex, instance.nodes.Count()));
 
             
         }
@@ -898,10 +898,10 @@ namespace ExporterModelo
             // the link transform.
             if (m_currentView.IsSectionBoxActive)
             {
-                var x = tr.Inverse;
+                var inverse = tr.Inverse;
                 var sectionBox = m_currentView.GetSectionBox().Transform;
 
-                sectionBox = x.Multiply(sectionBox);
+                sectionBox = inverse.Multiply(sectionBox);
                 // A box that remains axis-aligned after the transform is intersected as an
                 // outline. Otherwise every element and type in the link is treated as sectioned,
                 // which disables reuse for all of them.
@@ -918,8 +918,8 @@ namespace ExporterModelo
                 }
                 else
                 {
-                    FilteredElementCollector collectorTest = new FilteredElementCollector(node.GetDocument());
-                    sectionedElements = new HashSet<ElementId>(collectorTest.WherePasses(new LogicalOrFilter(new ElementIsElementTypeFilter(false), new ElementIsElementTypeFilter(true))).ToElements().Select(e => e.Id).ToList());
+                    FilteredElementCollector collector = new FilteredElementCollector(node.GetDocument());
+                    sectionedElements = new HashSet<ElementId>(collector.WherePasses(new LogicalOrFilter(new ElementIsElementTypeFilter(false), new ElementIsElementTypeFilter(true))).ToElements().Select(e => e.Id).ToList());
                 }
             }
             DocumentData data = new DocumentData(node.GetDocument(), sectionedElements, id.IntegerValue);
@@ -948,11 +948,11 @@ namespace ExporterModelo
 
         void MyOnLinkEnd(LinkNode node)
         {
-            MyInstance tmpInstance = CurrentInstance;
+            MyInstance instance = CurrentInstance;
             m_instanceStack.Pop();
 
-            CurrentInstance.isSectioned |= tmpInstance.isSectioned;
-            if (tmpInstance.nodes.Count == 0 && tmpInstance.instances.Count == 0)
+            CurrentInstance.isSectioned |= instance.isSectioned;
+            if (instance.nodes.Count == 0 && instance.instances.Count == 0)
             {
                 if (m_instanceStack.Count > 0)
                 {
@@ -965,12 +965,12 @@ namespace ExporterModelo
             {
                 // A link is cached only when it was built in this pass and contains no cut
                 // elements.
-                if ((!m_isLinkSkipped) && (!tmpInstance.isSectioned))
+                if ((!m_isLinkSkipped) && (!instance.isSectioned))
                 {
 
                     long key = CurrentLinkElementId;
                     key = key * 1000000 + node.GetSymbolId().IntegerValue;
-                    m_instances.Add(new InstanceUniqueKey(CurrentLinkId, key, -2), tmpInstance);
+                    m_instances.Add(new InstanceUniqueKey(CurrentLinkId, key, -2), instance);
                 }
             }
 
@@ -1169,15 +1169,15 @@ namespace ExporterModelo
 
         bool needTwoSided(Element element)
         {
-            Parameter paramCurveType = element.get_Parameter(BuiltInParameter.ELEM_CATEGORY_PARAM);
-            if (paramCurveType != null)
+            Parameter categoryParameter = element.get_Parameter(BuiltInParameter.ELEM_CATEGORY_PARAM);
+            if (categoryParameter != null)
             {
-                int curveType = paramCurveType.AsElementId().IntegerValue;
+                int category = categoryParameter.AsElementId().IntegerValue;
                 // Planting, entourage and the category held in TwoSidedMassCategoryId are exported
                 // two-sided.
-                if (curveType == TwoSidedMassCategoryId ||
-                    curveType == (int)BuiltInCategory.OST_Planting ||
-                    curveType == (int)BuiltInCategory.OST_Entourage)
+                if (category == TwoSidedMassCategoryId ||
+                    category == (int)BuiltInCategory.OST_Planting ||
+                    category == (int)BuiltInCategory.OST_Entourage)
                 {
                     return true;
                 }

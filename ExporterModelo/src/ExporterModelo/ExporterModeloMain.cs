@@ -48,14 +48,14 @@ namespace ExporterModelo
             }
 
             string folderAddin = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string dirPath = Path.Combine(folderAddin, "debug.dat");
+            string debugFilePath = Path.Combine(folderAddin, "debug.dat");
 
             bool useDebug = false;
             string defaultEndpoint = GlobalVars.US_ENDPOINT;
 
             // The mere presence of debug.dat beside the add-in assembly turns on debug mode; its
             // contents are never read.
-            if (File.Exists(dirPath))
+            if (File.Exists(debugFilePath))
             {
                 useDebug = true;
             }
@@ -68,9 +68,9 @@ namespace ExporterModelo
                 endpoint = defaultEndpoint;
             }
 
-            ExportSettingDialog optimizeDlg = new ExportSettingDialog(doc, arrayView, defaultView, useDebug, endpoint);
+            ExportSettingDialog settingDialog = new ExportSettingDialog(doc, arrayView, defaultView, useDebug, endpoint);
             // Only Cancel maps to Cancelled; any other dialog result counts as success.
-            if (DialogResult.Cancel == optimizeDlg.ShowDialog())
+            if (DialogResult.Cancel == settingDialog.ShowDialog())
             {
                 return Result.Cancelled;
             }

@@ -408,10 +408,10 @@ namespace ExporterModelo
             // The id is inserted unquoted into the query.
             string finalPayload = payload.Replace("%%ID%%", uploadSession.data.uploadModel.id);
 
-            Dictionary<string, string> payload2 = new Dictionary<string, string>();
-            payload2.Add("query", finalPayload);
+            Dictionary<string, string> mutationPayload = new Dictionary<string, string>();
+            mutationPayload.Add("query", finalPayload);
             var serializer = new JavaScriptSerializer();
-            string jsonString = serializer.Serialize(payload2);
+            string jsonString = serializer.Serialize(mutationPayload);
 
             // tokenAccessUri here is the GraphQL address that Upload set on this client object.
             var request = (HttpWebRequest)WebRequest.Create(tokenAccessUri);

@@ -548,17 +548,17 @@ namespace ExporterModelo
         {
             try
             {
-                string tmp = (properties.FindByName("unifiedbitmap_Bitmap") as AssetPropertyString).Value.ToString();
+                string bitmap = (properties.FindByName("unifiedbitmap_Bitmap") as AssetPropertyString).Value.ToString();
                 // Only the text after the last '|' is kept, in lower case. For example, "a|B.JPG"
                 // becomes "b.jpg".
-                int last = tmp.LastIndexOf('|');
+                int last = bitmap.LastIndexOf('|');
                 if (last == -1)
                 {
-                    texture.filepath = tmp.ToLower();
+                    texture.filepath = bitmap.ToLower();
                 }
                 else
                 {
-                    texture.filepath = tmp.Substring(last + 1).ToLower();
+                    texture.filepath = bitmap.Substring(last + 1).ToLower();
                 }
 
                 AssetPropertyDouble uScale = properties.FindByName("texture_UScale") as AssetPropertyDouble;
