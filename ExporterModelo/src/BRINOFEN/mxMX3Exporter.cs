@@ -64,7 +64,7 @@ namespace BRINOFEN
     {
       // An empty mesh list writes no mesh0.bin at all, so readers of that file must cope with its
       // absence.
-      IList<mxMesh> meshes = this.scene.meshes as IList<mxMesh>;
+      IList<mxMesh> meshes = this.scene.meshes;
       int numMeshes = meshes.Count;
       if ( numMeshes == 0 )
       {
@@ -111,14 +111,14 @@ namespace BRINOFEN
         {
           // Index width depends on the vertex count, not the index values. writeViewBin repeats
           // these same thresholds, so the two must change together.
-          if ( m.numVertices <= 255 ) // 1 byte
+          if ( m.numVertices <= byte.MaxValue ) // 1 byte
           {
             for ( int i = 0; i < ( int )m.numIndices; ++i )
             {
               w.Write((byte)m.indices[i]);
             }
           }
-          else if ( m.numVertices <= 65535 ) // 2 bytes
+          else if ( m.numVertices <= ushort.MaxValue ) // 2 bytes
           {
             for ( int i = 0; i < ( int )m.numIndices; ++i )
             {
@@ -465,11 +465,11 @@ namespace BRINOFEN
 
           // These thresholds must match writeMesh0Bin. Example: 300 vertices use 2-byte indices.
           byte indexBytes = 1;
-          if ( m.numVertices <= 255 )
+          if ( m.numVertices <= byte.MaxValue )
           {
             indexBytes = 1;
           }
-          else if ( m.numVertices <= 65535 )
+          else if ( m.numVertices <= ushort.MaxValue )
           {
             indexBytes = 2;
           }
@@ -487,8 +487,7 @@ namespace BRINOFEN
           
           binOffset += length;
 
-          UInt32 length2 = 0;
-          length2 = m.numIndices * indexBytes;
+          UInt32 length2 = m.numIndices * indexBytes;
           w.Write(binOffsetMesh0);
           w.Write(length2);
 
@@ -736,7 +735,7 @@ namespace BRINOFEN
       var first = true;
       for ( int i = 0; i < scene.materials.Count; ++i )
       {
-        mxMaterial m = scene.materials[i] as mxMaterial;
+        mxMaterial m = scene.materials[i];
 
         if(m.isUsed==false || m.aliasOf!=null )
         {
@@ -780,7 +779,7 @@ namespace BRINOFEN
       output += "\"layers\":[\n";
       for ( int i = 0; i < scene.layers.Count; ++i )
       {
-        mxLayer l = scene.layers[i] as mxLayer;
+        mxLayer l = scene.layers[i];
 
         if ( l.nodes.Count == 0 )
         {
@@ -811,7 +810,7 @@ namespace BRINOFEN
       bool first = true;
       for ( int i = 0; i < scene.vertexFormats.Count; ++i )
       {
-        mxVertexFormat v = scene.vertexFormats[i] as mxVertexFormat;
+        mxVertexFormat v = scene.vertexFormats[i];
 
         if(v.isUsed == false)
         {
@@ -836,7 +835,7 @@ namespace BRINOFEN
       bool first = true;
       for ( int i = 0; i < scene.samplers.Count; ++i )
       {
-        mxSampler s = scene.samplers[i] as mxSampler;
+        mxSampler s = scene.samplers[i];
 
         if(s.isUsed==false)
         {

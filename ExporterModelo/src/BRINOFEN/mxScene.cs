@@ -55,9 +55,9 @@ namespace BRINOFEN {
                         for (int color = 0; color < 2; color++) {
                             vertexFormats.Add(new mxVertexFormat(
                                 (uint)primitive,
-                                normal == 1 ? true : false,
-                                texCoord == 1 ? true : false,
-                                color == 1 ? true : false
+                                normal == 1,
+                                texCoord == 1,
+                                color == 1
                                 ));
                         }
                     }
@@ -521,7 +521,7 @@ namespace BRINOFEN {
 
             int nodeCount = nodes.Count;
             for (int nodeId = 0; nodeId < nodeCount; nodeId++) {
-                if (nodes[nodeId].Mesh.numVertices <= 65535) {
+                if (nodes[nodeId].Mesh.numVertices <= ushort.MaxValue) {
                     // small meshes are kept as they are
                     smallMeshNodes.Add(nodes[nodeId]);
                     continue;
@@ -650,7 +650,7 @@ namespace BRINOFEN {
                 sumVerticesCount += mesh.numVertices;
                 sumIndicesCount += mesh.numIndices;
 
-                if ((object)mesh.vertexFormat != (object)vertexFormat)
+                if (mesh.vertexFormat != vertexFormat)
                     throw new Exception("mergeMeshes(): meshes are not in the same kind.");
             }
 

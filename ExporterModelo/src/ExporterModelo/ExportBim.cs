@@ -44,7 +44,7 @@ namespace ExporterModelo
             int hash = 17;
             hash = hash * 23 + m_linkId;
             hash = hash * 23 + (int)(m_elementId);
-            hash = hash * 23 + (int)(m_nodeCount);
+            hash = hash * 23 + m_nodeCount;
             foreach (long i in m_materialIds)
             {
                 hash = hash * 23 + (int)(i);

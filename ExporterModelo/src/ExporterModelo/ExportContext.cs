@@ -334,7 +334,7 @@ namespace ExporterModelo
             // The instance key packs the link element id and the symbol id into one long as link *
             // 1000000 + symbol, so symbol 42 inside link element 7 gives 7000042. The packing
             // stays unambiguous only while symbol ids stay below 1000000.
-            MyInstance cur = new MyInstance(CurrentLinkElementId * 1000000L + (long)id.IntegerValue, CurrentInstance.layer, CurrentTransform, MyInstance.INSTANCE);
+            MyInstance cur = new MyInstance(CurrentLinkElementId * 1000000L + id.IntegerValue, CurrentInstance.layer, CurrentTransform, MyInstance.INSTANCE);
             m_instanceStack.Push(cur);
             return RenderNodeAction.Proceed;
         }
@@ -387,7 +387,7 @@ namespace ExporterModelo
                 // The clone shares the cached meshes but carries this placement's transform and
                 // layer. The id is narrowed to the bare symbol id, not the packed key.
                 outerInstance = outerInstance.clone(CurrentTransform);
-                outerInstance.id = (int)id.IntegerValue;
+                outerInstance.id = id.IntegerValue;
                 outerInstance.layer = CurrentInstance.layer;
             }
             outerInstance.addView(m_currentMyView, false);
@@ -413,7 +413,7 @@ namespace ExporterModelo
             Element element = CurrentDocument.GetElement(elementId);
             m_currentTwoSided = needTwoSided(element);
 
-            int id = (int)elementId.IntegerValue;
+            int id = elementId.IntegerValue;
             bool sectioned = false;
             m_disableInstancing = false;
             if (CurrentSectionedElements != null && CurrentSectionedElements.Contains(elementId))
@@ -553,16 +553,8 @@ namespace ExporterModelo
             Parameter link = element.get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM);
             if (link != null)
             {
-                if (m_isElementSkipped) 
-                { 
-                    m_linkElementIds.Pop();
-                    m_isElementSkipped = CurrentLinkElementsSkipped.Pop();
-                }
-                else 
-                { 
-                    m_linkElementIds.Pop();
-                    m_isElementSkipped = CurrentLinkElementsSkipped.Pop(); 
-                }
+                m_linkElementIds.Pop();
+                m_isElementSkipped = CurrentLinkElementsSkipped.Pop();
             }
 
             // The end handler pops the element's instance and passes any sectioned flag up to the
@@ -677,8 +669,6 @@ namespace ExporterModelo
 
         List<mxMesh> mergeMeshes(List<mxMesh> meshes)
         {
-            const uint MAGIC_NUMBER = UInt32.MaxValue;
-
             int count = meshes.Count;
 
             int start = 0;
@@ -692,7 +682,7 @@ namespace ExporterModelo
                 // A new batch starts whenever adding this mesh would overflow the 32-bit vertex
                 // count, so merged indices always fit in uint. The index count is not checked the
                 // same way.
-                if (MAGIC_NUMBER - meshes[i].numVertices < numVertices)
+                if (UInt32.MaxValue - meshes[i].numVertices < numVertices)
                 {
                     // A batch of one mesh is passed through unchanged instead of being copied.
                     if (i - start > 1)
@@ -1027,16 +1017,13 @@ namespace ExporterModelo
             FileSize = 0;
             foreach (string file in m_files)
             {
-                var fileSize = GetFileSize(file);
-                FileSize += fileSize;
+                FileSize += GetFileSize(file);
             }
             long GetFileSize(string file)
             {
                 if (!File.Exists(file))
                     return 0;
-                FileInfo f = new FileInfo(file);
-                long s1 = f.Length;
-                return s1;
+                return new FileInfo(file).Length;
             }
 
             

@@ -30,7 +30,7 @@ namespace ExporterModelo
                                 select view;
             // Sorting by name keeps the dialog list stable between runs; only printable,
             // non-template 3D views are offered.
-            arrayView = viewCollector.ToList().OrderBy(x => ((View3D)x).Name).ToList();
+            arrayView = viewCollector.ToList().OrderBy(x => x.Name).ToList();
 
             if (arrayView.Count == 0)
             {

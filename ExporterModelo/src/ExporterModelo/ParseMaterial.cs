@@ -221,7 +221,7 @@ namespace ExporterModelo
             catch (Exception) { }
 
             // get transparency
-            double transparency = (100 - (double)material.Transparency) * 0.01;            
+            double transparency = (100 - material.Transparency) * 0.01;            
             // The lower of the two values wins, so the material transparency can only make the
             // result more transparent, never less.
             myMaterial.transparent = Math.Min(transparency, myMaterial.transparent);
