@@ -84,12 +84,12 @@ namespace ExporterModeloRibbon
                     }
                 }
             }
-            catch (Exception eb)
+            catch (Exception ex)
             {
                 MessageBox.Show("Can't reach the plugin server. "
                 + "Your firewall settings may prevent Modelo from updating your Revit plugin. "
                 + "Please ask your IT department for assistance."
-                + "Network error: " + eb.Message);
+                + "Network error: " + ex.Message);
                 return;
             }
             bool isUpdateNeeded = false;
@@ -136,12 +136,12 @@ namespace ExporterModeloRibbon
                 {
                     string updaterFilePath = Path.Combine(thisDirectory, "LorneRix.exe");
                     // Execute the updater silently
-                    System.Diagnostics.Process procPlgDownloader = new System.Diagnostics.Process();
-                    procPlgDownloader.StartInfo = new System.Diagnostics.ProcessStartInfo();
-                    procPlgDownloader.StartInfo.FileName = updaterFilePath;
-                    procPlgDownloader.StartInfo.Arguments = string.Format("\"{0}\"", pluginArchiveFilePath);
-                    procPlgDownloader.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
-                    procPlgDownloader.Start();
+                    System.Diagnostics.Process updaterProcess = new System.Diagnostics.Process();
+                    updaterProcess.StartInfo = new System.Diagnostics.ProcessStartInfo();
+                    updaterProcess.StartInfo.FileName = updaterFilePath;
+                    updaterProcess.StartInfo.Arguments = string.Format("\"{0}\"", pluginArchiveFilePath);
+                    updaterProcess.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+                    updaterProcess.Start();
                 }
                 catch (Exception ex)
                 {

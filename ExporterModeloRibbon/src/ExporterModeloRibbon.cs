@@ -62,8 +62,8 @@ namespace ExporterModeloRibbon
         {
             FailuresAccessor failuresAccessor = e.GetFailuresAccessor();
             failuresAccessor.DeleteAllWarnings();
-            IList<FailureMessageAccessor> fas = failuresAccessor.GetFailureMessages();
-            foreach (var each in fas)
+            IList<FailureMessageAccessor> failureMessages = failuresAccessor.GetFailureMessages();
+            foreach (var each in failureMessages)
             {
                 try
                 {
@@ -73,21 +73,21 @@ namespace ExporterModeloRibbon
                 catch (Exception)
                 {
                     var ids = each.GetFailingElementIds();
-                    List<ElementId> removedEleids = new List<ElementId>();
+                    List<ElementId> removedElementIds = new List<ElementId>();
                     foreach (var id in ids)
                     {
-                        removedEleids.Add(id);
+                        removedElementIds.Add(id);
                     }
                     try
                     {
-                        failuresAccessor.DeleteElements(removedEleids);
+                        failuresAccessor.DeleteElements(removedElementIds);
                     }
                     catch (Exception)
                     {
                     }
                 }
             }
-            if (fas.Count > 0)
+            if (failureMessages.Count > 0)
             {
                 if (failureCount < 10)
                 {
@@ -153,9 +153,9 @@ namespace ExporterModeloRibbon
     {
         public static Dictionary<string, string> Get()
         {
-            string atuhConfigPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
+            string configPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
                 "config.txt");
-            String[] lines = File.ReadAllText(atuhConfigPath).Split('\n');
+            String[] lines = File.ReadAllText(configPath).Split('\n');
             lines[0] = lines[0].Trim(new Char[] { '\r', ' ', '\n' });
             lines[1] = lines[1].Trim(new Char[] { '\r', ' ', '\n' });
             var endpoint = lines[1];
@@ -183,8 +183,8 @@ namespace ExporterModeloRibbon
             if (CheckVersion(moduleDirectory) != Result.Succeeded)
                 return Result.Failed;
 
-            DirectUploadManager manager_2019 = new DirectUploadManager(application);
-            if (manager_2019.CatchRemoteProgress())
+            DirectUploadManager directUploadManager = new DirectUploadManager(application);
+            if (directUploadManager.CatchRemoteProgress())
             {
                 return Result.Succeeded;
             }
@@ -198,9 +198,9 @@ namespace ExporterModeloRibbon
             PushButton uploadButton = ribbonPanel.AddItem(buttonData) as PushButton;
             uploadButton.ToolTip = "Upload to Modelo DAM.";
 
-            BitmapImage pb2Image = new BitmapImage(
+            BitmapImage damImage = new BitmapImage(
                 new Uri(Path.Combine(moduleDirectory, "revit_plugin_DAM.png")));
-            uploadButton.LargeImage = pb2Image;
+            uploadButton.LargeImage = damImage;
             ContextualHelp contextHelp = new ContextualHelp(
                 ContextualHelpType.Url,
                 "https://help.vendor.example/hc/en-us/articles/221245688-How-to-Upload-a-Revit-RVT-file"
@@ -277,11 +277,11 @@ namespace ExporterModeloRibbon
             Assembly assembly = Assembly.LoadFrom(Path.Combine(moduleDirectory, "ExporterModelo.dll"));
             System.Type type = assembly.GetType("ExporterModelo.ExporterModeloMain");
 
-            var obj = Activator.CreateInstance(type) as IExternalCommand;
+            var command = Activator.CreateInstance(type) as IExternalCommand;
             // pass endpoint and language to the dll
             revit.JournalData.Add("endpoint", GetConfig.Get()["endpoint"]);
             revit.JournalData.Add("language", GetConfig.Get()["language"]);
-            return obj.Execute(revit, ref message, elements);
+            return command.Execute(revit, ref message, elements);
         }
     }
 
@@ -297,11 +297,11 @@ namespace ExporterModeloRibbon
             Assembly assembly = Assembly.LoadFrom(Path.Combine(moduleDirectory, "ExporterModelo.dll"));
             System.Type type = assembly.GetType("ExporterModelo.ExporterModeloMain");
 
-            var obj = System.Activator.CreateInstance(type) as IExternalCommand;
+            var command = System.Activator.CreateInstance(type) as IExternalCommand;
             revit.JournalData.Add("BIM", "true");
             revit.JournalData.Add("endpoint", GetConfig.Get()["endpoint"]);
             revit.JournalData.Add("language", GetConfig.Get()["language"]);
-            return obj.Execute(revit, ref message, elements);
+            return command.Execute(revit, ref message, elements);
         }
     }
 
@@ -328,9 +328,9 @@ namespace ExporterModeloRibbon
             string codeBase = Assembly.GetExecutingAssembly().Location;
             string moduleDirectory = Path.GetDirectoryName(codeBase);
 
-            var sleepAsmPath = Path.Combine(moduleDirectory, "ExporterModelo.dll");
-            var sleeperAssembly = Assembly.LoadFrom(sleepAsmPath);
-            var id = sleeperAssembly.ManifestModule.ModuleVersionId;
+            var pluginPath = Path.Combine(moduleDirectory, "ExporterModelo.dll");
+            var pluginAssembly = Assembly.LoadFrom(pluginPath);
+            var id = pluginAssembly.ManifestModule.ModuleVersionId;
             return Math.Abs(id.GetHashCode()) % 1000000;
         }
 
@@ -343,9 +343,9 @@ namespace ExporterModeloRibbon
             Assembly assembly = Assembly.LoadFrom(Path.Combine(moduleDirectory, "ExporterModelo.dll"));
             System.Type type = assembly.GetType("ExporterModelo.GetVersion");
 
-            var obj = Activator.CreateInstance(type) as IExternalCommand;
+            var command = Activator.CreateInstance(type) as IExternalCommand;
             string message = "";
-            obj.Execute(revit, ref message, elements);
+            command.Execute(revit, ref message, elements);
             return message;
         }
 
@@ -358,9 +358,9 @@ namespace ExporterModeloRibbon
             Assembly assembly = Assembly.LoadFrom(Path.Combine(moduleDirectory, "ExporterModelo.dll"));
             System.Type type = assembly.GetType("ExporterModelo.GetM3DVersion");
 
-            var obj = Activator.CreateInstance(type) as IExternalCommand;
+            var command = Activator.CreateInstance(type) as IExternalCommand;
             string message = "";
-            obj.Execute(revit, ref message, elements);
+            command.Execute(revit, ref message, elements);
             return message;
         }
 
@@ -382,9 +382,9 @@ namespace ExporterModeloRibbon
             }
             System.Type type = assembly.GetType(type_name);
 
-            var obj = Activator.CreateInstance(type) as IExternalCommand;
+            var command = Activator.CreateInstance(type) as IExternalCommand;
             string message = "";
-            obj.Execute(revit, ref message, elements);
+            command.Execute(revit, ref message, elements);
             return message;
         }
 

@@ -24,21 +24,21 @@ namespace LorneRix
             }
 
             //關閉所有Revit程序
-            foreach (var pss in Process.GetProcessesByName("Revit").ToList())
+            foreach (var revitProcess in Process.GetProcessesByName("Revit").ToList())
             {
-                pss.CloseMainWindow();
+                revitProcess.CloseMainWindow();
                 // Kill follows immediately, so unsaved work is lost and the installer can replace
                 // the add-in's files.
-                pss.Kill();
+                revitProcess.Kill();
             }
 
             //開始安裝
-            var ps = new Process(); 
-            ps.StartInfo = new ProcessStartInfo();
+            var installer = new Process(); 
+            installer.StartInfo = new ProcessStartInfo();
             // Starting by file path relies on the shell to open the installer, so UseShellExecute
             // must remain true.
-            ps.StartInfo.FileName = msiPath;
-            ps.Start();
+            installer.StartInfo.FileName = msiPath;
+            installer.Start();
         }
     }
 }
