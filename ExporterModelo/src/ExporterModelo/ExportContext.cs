@@ -127,7 +127,7 @@ namespace ExporterModelo
 
         Dictionary<string, mxDocument> m_bimDoc;
 
-        public ExportContext(Document doc1, ExportOptions options, IList<ElementId> views, ElementId defaultView, string catalog, bool zipResults = true)
+        public ExportContext(Document doc, ExportOptions options, IList<ElementId> views, ElementId defaultView, string catalog, bool zipResults = true)
         {
             Status = -1;
             Message = "Converting";
@@ -135,11 +135,11 @@ namespace ExporterModelo
             m_documentStack = new Stack<DocumentData>();
             // The main document starts the stack with link id 0 and no sectioned set. The matching
             // link element id 0 means its packed keys equal the bare element ids.
-            m_documentStack.Push(new DocumentData(doc1, null,0));
+            m_documentStack.Push(new DocumentData(doc, null,0));
             m_linkElementIds = new Stack<int>();
             m_linkElementIds.Push(0);
 
-            m_document = doc1;            
+            m_document = doc;            
 
 
             m_files = new HashSet<string>();
@@ -181,11 +181,11 @@ namespace ExporterModelo
 
             if (options.ExportMX3)
             {
-                m_exporter = new mxMX3Exporter(m_scene, m_outputFilepath, doc1.PathName, false);
+                m_exporter = new mxMX3Exporter(m_scene, m_outputFilepath, doc.PathName, false);
             }
             else
             {
-                m_exporter = new mxM3DExporter(m_scene, m_outputFilepath, doc1.PathName, false, zipResults);
+                m_exporter = new mxM3DExporter(m_scene, m_outputFilepath, doc.PathName, false, zipResults);
                 // For this format the catalog is a file path. Auxiliary files are written to its
                 // directory.
                 m_outputFilepath = System.IO.Path.GetDirectoryName(m_outputFilepath);
